@@ -1,0 +1,22 @@
+using VeldaRa.Core.Tools;
+using Dalnedex.Runtime.Core;
+using UnityEditor;
+
+namespace VeldaRa.Core
+{
+    [CustomEditor(typeof(PointCloudMeshCollider))]
+    public class PointCloudMeshColliderEditor : UnityEditor.Editor
+    {
+        private static readonly string[] DontIncludeMe = { "m_Script" };
+
+        private void OnEnable()
+        {
+            EditorIconeManager.SetIcon(target, "Packages/com.dalralix.dalnedex/Editor/Menu/Resources/collider.png");
+        }
+
+        public override void OnInspectorGUI()
+        {
+            DrawPropertiesExcluding(serializedObject, DontIncludeMe);
+        }
+    }
+}

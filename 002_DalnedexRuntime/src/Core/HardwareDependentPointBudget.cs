@@ -1,0 +1,19 @@
+/*
+ * Turns graphics memory size into a point count, allowing 32 bytes per point and clamping to the
+ * uint range.
+ */
+using UnityEngine;
+
+namespace Dalnedex.Runtime.Core
+{
+  public static class HardwareDependentPointBudget
+  {
+
+    public static uint Budget {
+      get {
+        const ulong MiB = 1000000;
+        return (uint) Mathf.Clamp((ulong)SystemInfo.graphicsMemorySize * MiB / 32, 0, uint.MaxValue);
+      }
+    }
+  }
+}
