@@ -1,43 +1,8 @@
-using UnityEditor;
 using UnityEngine.UIElements;
-using VeldaRa.Core.Tools;
-using UnityEngine;
 
 namespace VeldaRa {
 
-    /// <summary>
-    /// Represent an abstraction of a component in Unity.
-    /// </summary>
-    public abstract class Component : VisualElement {
-        private static readonly string BASE_PATH = DalnedexTools.DalnedexComponent;
-
-        protected Component() {
-            InitComponent();
-        }
-
-        private void InitComponent() {
-            LoadUxml(GetType()).CloneTree(this);
-            styleSheets.Add(LoadStylesheet(GetType()));
-        }
-
-        /// <summary>
-        /// Load the uxml of a component
-        /// </summary>
-        /// <param name="p_type">The type of the component</param>
-        /// <returns>The VisualTreeAsset</returns>
-        private static VisualTreeAsset LoadUxml(System.Type p_type) {
-            return AssetDatabase.LoadAssetAtPath<VisualTreeAsset>($"{BASE_PATH}{p_type.Name}/{p_type.Name}.uxml");
-        }
-
-        /// <summary>
-        /// Load the uss of a component
-        /// </summary>
-        /// <param name="p_type">The type of the component</param>
-        /// <returns>The stylesheet</returns>
-        private static StyleSheet LoadStylesheet(System.Type p_type) {
-            return AssetDatabase.LoadAssetAtPath<StyleSheet>($"{DalnedexTools.DalnedexSyle}Components.uss");
-        }
-
+    public abstract partial class Component {
         /// <summary>
         /// Get the attributes from a VisualElement
         /// </summary>

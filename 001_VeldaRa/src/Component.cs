@@ -8,7 +8,7 @@ using UnityEngine.UIElements;
 
 namespace VeldaRa
 {
-    public abstract class Component : VisualElement
+    public abstract partial class Component : VisualElement
     {
         private static readonly string BasePath = DalnedexTools.DalnedexComponent;
 

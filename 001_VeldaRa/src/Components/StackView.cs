@@ -24,6 +24,7 @@ namespace VeldaRa.Components
 
         public int Current
         {
+            get { return m_current; }
             set
             {
                 if (m_current != -1)

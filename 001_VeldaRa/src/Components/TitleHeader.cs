@@ -26,6 +26,7 @@ namespace VeldaRa.Components
 
         public string Title
         {
+            get { return m_title.text; }
             set => m_title.text = value;
         }
         public Button RightButton { get; private set; }

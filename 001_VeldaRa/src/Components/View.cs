@@ -2,13 +2,12 @@
  * A UI Toolkit element whose visibility is switched through its display style, and which UXML
  * markup can create, reading a boolean show attribute once at creation.
  */
-using Dalnedex.Runtime.Core.UI;
 using System.Collections.Generic;
 using UnityEngine.UIElements;
 
 namespace VeldaRa.Components
 {
-    public class View : Component
+    public partial class View : Component
     {
         public void Show(bool p_show)
         {

@@ -21,7 +21,7 @@ namespace VeldaRa.Core {
 
             m_supportedAvailableFieldNames = GetSupportedAvailableFieldNames(p_self);
             m_supportedAvailableFields = GetSupportedAvailableFields(p_self);
-            m_availableFieldIndex = AvailableFieldIndex(p_self.field);
+            m_availableFieldIndex = AvailableFieldIndex(p_self.Field);
             m_supportedColormap = GetAvailableColorMaps(p_self);
             m_availableFieldIndex = p_self.ColorMapIndex(p_self.colormap);
         }
@@ -35,16 +35,16 @@ namespace VeldaRa.Core {
         private string[] GetSupportedAvailableFieldNames(PointCloudFields p_self) {
             List<string> result = new List<string>();
 
-            foreach (Field f in p_self._supported_field)
-                if (p_self.IsFieldAvailable(f)) result.Add(Enum.GetName(typeof(Field), f));
+            foreach (Field f in p_self.m_supportedField)
+                if (p_self.GetFieldAvailable(f)) result.Add(Enum.GetName(typeof(Field), f));
             return result.ToArray();
         }
 
         private Field[] GetSupportedAvailableFields(PointCloudFields p_self) {
             List<Field> result = new List<Field>();
 
-            foreach (Field f in p_self._supported_field)
-                if (p_self.IsFieldAvailable(f)) result.Add(f);
+            foreach (Field f in p_self.m_supportedField)
+                if (p_self.GetFieldAvailable(f)) result.Add(f);
             return result.ToArray();
         }
 
@@ -69,22 +69,22 @@ namespace VeldaRa.Core {
             DrawPropertiesExcluding(serializedObject, _dontIncludeMe);
 
             // Available fields
-            m_availableFieldIndex = AvailableFieldIndex(p_self.field);
+            m_availableFieldIndex = AvailableFieldIndex(p_self.Field);
             m_supportedAvailableFieldNames = GetSupportedAvailableFieldNames(p_self);
             m_supportedAvailableFields = GetSupportedAvailableFields(p_self);
             m_availableFieldIndex = EditorGUILayout.Popup("Field", m_availableFieldIndex, m_supportedAvailableFieldNames);
             if (m_availableFieldIndex < 0 || m_availableFieldIndex > m_supportedAvailableFields.Length) return;
-            if (p_self.field != m_supportedAvailableFields[m_availableFieldIndex]) {
-                p_self.field = m_supportedAvailableFields[m_availableFieldIndex];
-                if (p_self.field == Field.SOURCE) p_self.ShowOriginalColors();
-                if (p_self.field == Field.DISTANCE) p_self.ShowDistanceColors();
-                if (p_self.field == Field.AMBIENT) p_self.ShowAmbientColors();
+            if (p_self.Field != m_supportedAvailableFields[m_availableFieldIndex]) {
+                p_self.Field = m_supportedAvailableFields[m_availableFieldIndex];
+                if (p_self.Field == Field.None) p_self.ShowOriginalColors();
+                if (p_self.Field == Field.Distance) p_self.ShowDistanceColors();
+                if (p_self.Field == Field.Ambient) p_self.ShowAmbientColors();
             }
 
             // Distance to camera
-            if (p_self.field == Field.DISTANCE) {
-                float dist_min = EditorGUILayout.DelayedFloatField("Distance min ", p_self._min_distance);
-                float dist_max = EditorGUILayout.DelayedFloatField("Distance max ", p_self._max_distance);
+            if (p_self.Field == Field.Distance) {
+                float dist_min = EditorGUILayout.DelayedFloatField("Distance min ", p_self.MinDistance);
+                float dist_max = EditorGUILayout.DelayedFloatField("Distance max ", p_self.MaxDistance);
 
                 m_colormapIndex = p_self.ColorMapIndex(p_self.colormap);
                 m_supportedColormap = GetAvailableColorMaps(p_self);
@@ -94,12 +94,12 @@ namespace VeldaRa.Core {
                     p_self.colormap = p_self._supported_colormaps[m_colormapIndex];
                     dirty = true;
                 }
-                if (Math.Abs(p_self._min_distance - dist_min) > TOLERANCE) { 
-                    p_self._min_distance = dist_min;
+                if (Math.Abs(p_self.MinDistance - dist_min) > TOLERANCE) { 
+                    p_self.MinDistance = dist_min;
                     dirty = true;
                 }
-                if (Math.Abs(p_self._max_distance - dist_max) > TOLERANCE) { 
-                    p_self._max_distance = dist_max;
+                if (Math.Abs(p_self.MaxDistance - dist_max) > TOLERANCE) { 
+                    p_self.MaxDistance = dist_max;
                     dirty = true;
                 }
                 if (dirty) p_self.ShowDistanceColors();

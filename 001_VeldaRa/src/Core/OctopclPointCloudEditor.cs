@@ -33,12 +33,12 @@ namespace VeldaRa.Core {
             PointCloudFilter p_self = target as PointCloudFilter;
             if (p_self) {
                 if (GUILayout.Button("Select file")) {
-                    string path = EditorUtility.OpenFilePanelWithFilters("Import point cloud", p_self.file_path, new string[] { "Pointcloud files", "pts,PTS,ptx,PTX,e57,E57,las,LAS,ply,PLY,csv,CSV",
+                    string path = EditorUtility.OpenFilePanelWithFilters("Import point cloud", p_self.FilePath, new string[] { "Pointcloud files", "pts,PTS,ptx,PTX,e57,E57,las,LAS,ply,PLY,csv,CSV",
                          "PTS file", "pts,PTS", "PTX file", "ptx,PTX", "E57 file", "e57,E57", "LAS file", "las,LAS", "PLY file", "ply,PLY", "CSV file", "csv, CSV"});
                     if (path != "") {
-                        p_self.file_path = path;
-                        if (p_self.file_path.StartsWith(Application.dataPath))
-                            p_self.file_path = "Assets" + p_self.file_path.Substring(Application.dataPath.Length);
+                        p_self.AbsoluteFilePath = path;
+                        if (p_self.FilePath.StartsWith(Application.dataPath))
+                            p_self.AbsoluteFilePath = "Assets" + p_self.FilePath.Substring(Application.dataPath.Length);
                     }
                 }
             }

@@ -24,7 +24,7 @@ namespace VeldaRa.Core
 
         void OnEnable()
         {
-            Editor.Core.Tools.EditorIconeManager.SetIcon(target, "Packages/com.dalralix.dalnedex/Editor/Menu/Resources/appearance.png");
+            VeldaRa.Core.Tools.EditorIconeManager.SetIcon(target, "Packages/com.dalralix.dalnedex/Editor/Menu/Resources/appearance.png");
              if (SceneView.lastActiveSceneView != null)
                     SceneView.lastActiveSceneView.Repaint();
         }
@@ -32,7 +32,7 @@ namespace VeldaRa.Core
         public override void OnInspectorGUI()
         {
             var m_script = (target as PointCloudSimpleAppearance);
-            GUI.enabled = !m_script.locked;
+            UnityEngine.GUI.enabled = !m_script.locked;
             DrawDefaultInspector();
             m_appearanceIndex = m_script.AppearanceIndex(m_script.appearance);
             m_appearanceIndex = EditorGUILayout.Popup("Appearance", m_appearanceIndex, m_supportedAppearance);
@@ -41,7 +41,7 @@ namespace VeldaRa.Core
             
             m_script.postProcess = (PostProcess)EditorGUILayout.EnumPopup("Post process", m_script.postProcess);
 
-            if(m_script.appearance != Appearance.POINTCLOUD)
+            if(m_script.appearance != Appearance.Point)
             {
                 EditorGUILayout.BeginHorizontal();
                 m_script._splat_size  =  EditorGUILayout.FloatField("Splat Size ",  m_script._splat_size);

@@ -3,7 +3,6 @@ using UnityEngine;
 using Dalnedex.Runtime.Core;
 using VeldaRa.Menu;
 using System;
-using Dalnedex.Bindings;
 
 namespace VeldaRa.Core
 {
@@ -17,8 +16,8 @@ namespace VeldaRa.Core
 
         public void OnEnable()
         {
-            Editor.Core.Tools.EditorIconeManager.SetIcon(target, "Packages/com.dalralix.dalnedex/Editor/Menu/Resources/streamer.png");
-            m_filePathProperty = serializedObject.FindProperty("file_path");
+            VeldaRa.Core.Tools.EditorIconeManager.SetIcon(target, "Packages/com.dalralix.dalnedex/Editor/Menu/Resources/streamer.png");
+            m_filePathProperty = serializedObject.FindProperty("m_filePath");
             m_pointBudgetProperty = serializedObject.FindProperty("pointBudget");
             m_pointCountProperty = serializedObject.FindProperty("pointCount");
             m_viewCameraProperty = serializedObject.FindProperty("viewCamera");
@@ -42,7 +41,7 @@ namespace VeldaRa.Core
               
                 EditorGUILayout.EndHorizontal();
             }
-            else if (String.IsNullOrEmpty(m_filePathProperty.stringValue) || (loader && !System.IO.File.Exists(loader.file_path)))
+            else if (String.IsNullOrEmpty(m_filePathProperty.stringValue) || (loader && !System.IO.File.Exists(loader.FilePath)))
             {
                 EditorGUILayout.BeginHorizontal();
                 if (GUILayout.Button("Re import .db file"))

@@ -93,7 +93,7 @@ namespace VeldaRa.Core
             }
             using (new GUILayout.HorizontalScope())
             {
-                if (appearanceEnum == Appearance.SPLATTED)
+                if (appearanceEnum == Appearance.Splat)
                 {
                     EditorGUI.indentLevel++;
                     // SPLATTED edits a float size from 0 to 1, while SPLATTED_MIN_DEPTH edits a
@@ -101,7 +101,7 @@ namespace VeldaRa.Core
                     EditorGUILayout.Slider(m_splatSizeProperty, 0, 1.0f, "Splat Size");
                     EditorGUI.indentLevel--;
                 }
-                else if (appearanceEnum == Appearance.SPLATTED_MIN_DEPTH)
+                else if (appearanceEnum == Appearance.AdaptativeConeSplat)
                 {
                     EditorGUI.indentLevel++;
                     EditorGUILayout.IntSlider(m_minDepthProperty, 0, 20, "Splat Size");
@@ -117,7 +117,7 @@ namespace VeldaRa.Core
             if (!m_colorsProperty.hasMultipleDifferentValues)
             {
                 var colorsEnum = (Colors) m_colorsProperty.intValue;
-                if (colorsEnum == Colors.GRADIENT)
+                if (colorsEnum == Colors.Gradient)
                 {
                     EditorGUI.indentLevel++;
                     GUILayout.BeginHorizontal();
@@ -138,7 +138,7 @@ namespace VeldaRa.Core
                     }
                     EditorGUI.indentLevel--;
                 }
-                else if (colorsEnum == Colors.UNIFORM)
+                else if (colorsEnum == Colors.UniformColor)
                 {
                     EditorGUI.indentLevel++;
                     GUILayout.BeginHorizontal();
@@ -146,14 +146,14 @@ namespace VeldaRa.Core
                     GUILayout.EndHorizontal();
                     EditorGUI.indentLevel--;
                 }
-                else if (colorsEnum == Colors.SHADED_BY_NORMALS)
+                else if (colorsEnum == Colors.Lit)
                 {
                     EditorGUILayout.PropertyField(m_castShadowsProperty, new GUIContent("Cast Shadows"));
                     EditorGUILayout.PropertyField(m_receiveShadowsProperty, new GUIContent("Receive Shadows"));
                 }
 
                 var appearanceEnum = (Appearance) m_appearanceProperty.intValue;
-                if (appearanceEnum == Appearance.SPLATTED || appearanceEnum == Appearance.SPLATTED_MIN_DEPTH)
+                if (appearanceEnum == Appearance.Splat || appearanceEnum == Appearance.AdaptativeConeSplat)
                 {
                     // Starts true and is ANDed for each target, so a single selected streamer
                     // without a normal field disables Orient Splat To Camera for the whole
@@ -179,7 +179,7 @@ namespace VeldaRa.Core
 
             // Only the primary target's locked flag is checked, and it disables every field drawn
             // after it.
-            GUI.enabled = !myTarget.locked;
+            UnityEngine.GUI.enabled = !myTarget.locked;
 
             // Draws the component's other serialized fields with default widgets ahead of the
             // custom controls.

@@ -188,7 +188,7 @@ namespace VeldaRa.Core
                 throw new System.NullReferenceException("ComputeDistance(). Make sure PointCloudFields is attached to your point cloud before computing.");
             }
 
-            l_fields.SetFieldAvailable(Field.DISTANCE, true);
+            l_fields.SetFieldAvailable(Field.Distance, true);
 
             // Create report
             p_report = new Report();
@@ -197,7 +197,7 @@ namespace VeldaRa.Core
 
             // Coloring spans 0 to the reported maximum, and the cloud is selected afterwards so
             // its inspector shows the result.
-            l_fields.Field = Field.DISTANCE;
+            l_fields.Field = Field.Distance;
             l_fields.ShowDistanceColors();
             l_fields.MinDistance = 0.0f;
             l_fields.MaxDistance = p_report.Max;
@@ -259,13 +259,13 @@ namespace VeldaRa.Core
                 throw new System.NullReferenceException("ComputeDistance(). Make sure PointCloudFields is attached to your point cloud before computing.");
             }
 
-            l_fields.SetFieldAvailable(Field.DISTANCE, true);
+            l_fields.SetFieldAvailable(Field.Distance, true);
 
             // Create report
             p_report = new Report();
             p_report.CreateCloudReport(l_manager);
 
-            l_fields.Field = Field.DISTANCE;
+            l_fields.Field = Field.Distance;
             l_fields.ShowDistanceColors();
             Debug.Log($"Distance min:{p_report.Min}, distance max:{p_report.Max}, mean:{p_report.Mean}, variance:{p_report.Variance}");
         }

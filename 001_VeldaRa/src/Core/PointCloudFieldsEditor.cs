@@ -53,7 +53,7 @@ namespace VeldaRa.Core
             m_supportedAvailableFields = GetSupportedAvailableFields(fields);
             m_availableFieldIndex = AvailableFieldIndex(fields.Field);
 
-            m_fieldProperty = serializedObject.FindProperty("m_field");
+            m_fieldProperty = serializedObject.FindProperty("field");
 
             m_minDistanceProperty = serializedObject.FindProperty("m_minDistance");
             m_maxDistanceProperty = serializedObject.FindProperty("m_maxDistance");
@@ -61,7 +61,7 @@ namespace VeldaRa.Core
             m_minScalarProperty = serializedObject.FindProperty("m_minScalar");
             m_maxScalarProperty = serializedObject.FindProperty("m_maxScalar");
 
-            m_gradientProperty = serializedObject.FindProperty("m_colorGradient");
+            m_gradientProperty = serializedObject.FindProperty("colorGradient");
         }
 
         string[] GetSupportedAvailableFieldNames(PointCloudFields p_self)
@@ -77,7 +77,7 @@ namespace VeldaRa.Core
         {
             // Keeps the order of m_supportedField and drops any field that IsFieldAvailable
             // rejects.
-            return p_self.m_supportedField.Where(p_self.IsFieldAvailable).ToArray();
+            return p_self.m_supportedField.Where(p_self.GetFieldAvailable).ToArray();
         }
 
         int AvailableFieldIndex(Field p_f)
@@ -115,11 +115,11 @@ namespace VeldaRa.Core
                     // field outside these five keys makes the lookup throw KeyNotFoundException.
                     Dictionary<Field, Action<PointCloudFields>> dictionary = new Dictionary<Field, Action<PointCloudFields>>
                     {
-                        { Field.RGB,            p_field => p_field.ShowOriginalColors() },
-                        { Field.DISTANCE,       p_field => p_field.ShowDistanceColors() },
-                        { Field.AMBIENT,        p_field => p_field.ShowAmbientColors() },
-                        { Field.NORMAL,         p_field => p_field.ShowNormals() },
-                        { Field.GRAYSCALE,      p_field => p_field.ShowScalarColors() }
+                        { Field.None,           p_field => p_field.ShowOriginalColors() },
+                        { Field.Distance,       p_field => p_field.ShowDistanceColors() },
+                        { Field.Ambient,        p_field => p_field.ShowAmbientColors() },
+                        { Field.Normal,         p_field => p_field.ShowNormals() },
+                        { Field.Scalar,         p_field => p_field.ShowScalarColors() }
                     };
 
                     var action = dictionary[(Field)m_fieldProperty.intValue];
@@ -132,7 +132,7 @@ namespace VeldaRa.Core
 
             // Checks the property just written above, so choosing DISTANCE shows its range editor
             // in the same pass.
-            if (m_fieldProperty.intValue == (int) Field.DISTANCE)
+            if (m_fieldProperty.intValue == (int) Field.Distance)
             {
                 using (var scope = new EditorGUI.ChangeCheckScope())
                 {
@@ -158,7 +158,7 @@ namespace VeldaRa.Core
                     }
                 }
             }
-            if (m_fieldProperty.intValue == (int) Field.GRAYSCALE)
+            if (m_fieldProperty.intValue == (int) Field.Scalar)
             {
                 using (var scope = new EditorGUI.ChangeCheckScope())
                 {

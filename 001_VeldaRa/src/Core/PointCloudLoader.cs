@@ -22,7 +22,7 @@ using Dalnedex.Runtime;
 
 namespace VeldaRa.Core
 {
-    public static class PointCloudLoader
+    public static partial class PointCloudLoader
     {
         /// <summary>
         /// Gives a freshly created object a streamer whose path is "&lt;base name&gt;.db" relative
@@ -335,7 +335,7 @@ namespace VeldaRa.Core
                 }
             }
             // Every PointCloudStreamer in the open scenes is checked. If the database this import
-            // would write matches a streamer's FilePath prefixed with Application.dataPath, the
+            // would write matches a streamer's FilePath, the
             // import is refused.
             var l_pcls = UnityEngine.Object.FindObjectsOfType<PointCloudStreamer>();
             foreach (var l_pcl in l_pcls)
@@ -343,7 +343,7 @@ namespace VeldaRa.Core
                 if (!String.IsNullOrEmpty(l_pcl.FilePath))
                 {
                     string l_retargetPath = Path.Combine(Application.streamingAssetsPath, Path.GetFileNameWithoutExtension(p_filepath)) + ".db";
-                    if (PathEquals(l_retargetPath,Application.dataPath + l_pcl.FilePath ))
+                    if (PathEquals(l_retargetPath,l_pcl.FilePath ))
                     {
                         return LoadingError.FILE_IN_USE;
                     }
@@ -351,7 +351,7 @@ namespace VeldaRa.Core
                     // In case of out of core == .db
                     string l_ext = Path.GetExtension(p_filepath);
                     if (l_ext == ".db" && p_filepath.Replace("/", String.Empty).Replace("\\", String.Empty) ==
-                        Application.dataPath + l_pcl.FilePath.Replace("/", String.Empty).Replace("\\", String.Empty))
+                        l_pcl.FilePath.Replace("/", String.Empty).Replace("\\", String.Empty))
                     {
                         return LoadingError.FILE_IN_USE;
                     }

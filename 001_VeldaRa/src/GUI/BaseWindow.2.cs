@@ -1,40 +1,13 @@
 using System;
 using System.Collections.Generic;
 using UnityEditor;
-using UnityEditor.PackageManager;
 using UnityEditor.UIElements;
 using UnityEngine;
 using UnityEngine.UIElements;
-using VeldaRa.Core.Tools;
 
 namespace VeldaRa.GUI {
 
-    public abstract class BaseWindow : EditorWindow {
-        private const string TEMPLATE_EXTENSION    = ".uxml";
-        private const string STYLESHEET_EXTENSION  = ".uss";
-
-        private readonly string FORMAT_DIR  = DalnedexTools.DalnedexTemplate;
-        private readonly string STYLE_DIR   = DalnedexTools.DalnedexSyle;
-
-        protected VisualElement Root => rootVisualElement;
-
-        protected static float Width { get; set; }
-        protected static float Height { get; set; }
-
-        protected virtual void OnEnable() {
-            InitView();
-            InitData();
-            InitController();
-        }
-
-        protected virtual void InitView() {
-            LoadVisualTreeAndStylesheet(GetType().Name);
-        }
-
-        protected virtual void InitData() { }
-
-        protected virtual void InitController() { }
-
+    public abstract partial class BaseWindow {
         protected virtual void CreateFormFieldIn(VisualElement p_container, Label p_label, VisualElement p_input) {
             if (p_label != null)
                 p_container.Add(p_label);
@@ -59,39 +32,6 @@ namespace VeldaRa.GUI {
         /// <returns>All classes</returns>
         private string[] ParseClassesString(string p_input) {
             return p_input.Split(' ');
-        }
-
-        /// <summary>
-        /// Load a UI Toolkit Visual Tree with an .uxml file that matches the same name that the window class
-        /// </summary>
-        /// <param name="p_fileName">The name of the file</param>
-        private void LoadVisualTree(string p_fileName) {
-            if (p_fileName != null) {
-                VisualTreeAsset l_tree = AssetDatabase.LoadAssetAtPath<VisualTreeAsset>($"{FORMAT_DIR}{p_fileName}{TEMPLATE_EXTENSION}");
-                l_tree.CloneTree(rootVisualElement);
-            }
-        }
-
-        /// <summary>
-        /// Load a UI Toolkit Visual Tree with an .uss file that matches the same name that the window class
-        /// </summary>
-        /// <param name="p_fileName">The name of the file</param>
-        private void LoadStylesheet(string p_fileName) {
-            if (p_fileName != null) {
-                StyleSheet l_stylesheet = AssetDatabase.LoadAssetAtPath<StyleSheet>($"{STYLE_DIR}{p_fileName}{STYLESHEET_EXTENSION}");
-                if (l_stylesheet != null && !Root.styleSheets.Contains(l_stylesheet))
-                    Root.styleSheets.Add(l_stylesheet);
-            }
-        }
-
-        /// <summary>
-        /// Load the Visual tree and the stylesheets if it's already setup.
-        /// It must match the same name that uxml and uss.
-        /// </summary>
-        /// <param name="p_fileName">The name of the file</param>
-        private void LoadVisualTreeAndStylesheet(string p_fileName) {
-            LoadVisualTree(p_fileName);
-            LoadStylesheet(p_fileName);
         }
 
         private void SetBackgroundImage(string p_path) {

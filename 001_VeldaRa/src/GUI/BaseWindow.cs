@@ -10,7 +10,7 @@ using UnityEngine.UIElements;
 
 namespace VeldaRa.GUI
 {
-    public abstract class BaseWindow : EditorWindow
+    public abstract partial class BaseWindow : EditorWindow
     {
         /// <summary>
         /// Static, so one value is shared by every derived window type.

@@ -20,7 +20,7 @@ using UnityEngine.UIElements;
 
 namespace VeldaRa.GUI
 {
-    public class CompareWindow : BaseWindow
+    public partial class CompareWindow : BaseWindow
     {
         public static void Window()
         {
@@ -43,6 +43,7 @@ namespace VeldaRa.GUI
             m_gridSizeField = m_container.Q<FloatField>("gridsize");
             m_tooltip = m_container.Q<TextElement>("tooltip");
             m_imageTooltip = m_container.Q<Image>("image_tooltip");
+            m_loadingImage = m_container.Q<Image>("loading_image");
 
             m_compareButton.clicked += Compare;
 

@@ -12,10 +12,11 @@ using VeldaRa.Components;
 using UnityEditor;
 using UnityEngine;
 using UnityEngine.UIElements;
+using RuntimeLicenseManager = Dalnedex.Runtime.Backend.LicenseManager;
 
 namespace VeldaRa.GUI
 {
-    public class LicenseManager : BaseWindow
+    public partial class LicenseManager : BaseWindow
     {
         /// <summary>
         /// Step of the install flow held in m_currInstallMode; DetailsRightButtonClicked and
@@ -26,7 +27,9 @@ namespace VeldaRa.GUI
             NONE,
             SERVER,
             STANDALONE,
+            NODELOCK,
             NODELOCK_ONLINE,          
+            NODELOCK_ONLINE_USER,
             NODELOCK_FILE
         }
 
@@ -152,6 +155,9 @@ namespace VeldaRa.GUI
             m_licenseStandaloneOnlineButton = m_licenceStandaloneView.Q<Button>("licenseStandaloneOnlineButton");
             m_productKeyField = m_licenceStandaloneView.Q<TextField>("productKeyField");
 
+            m_usernameField = Root.Q<TextField>("usernameField");
+            m_userPasswordField = Root.Q<TextField>("userPasswordField");
+
             // Footer
             m_contactMessage = Root.Q<Label>("contactMessage");
             m_infoMessage = Root.Q<Label>("infoMessage");
@@ -204,7 +210,7 @@ namespace VeldaRa.GUI
             var result = false;
 
 
-            result = Runtime.Backend.LicenseManager.VerifyInteractGenuineOnline(out var reason);
+            result = RuntimeLicenseManager.VerifyInteractGenuineOnline(out var reason);
 
             if (!result)
             {
@@ -249,7 +255,7 @@ namespace VeldaRa.GUI
             m_infoMessage.style.display = DisplayStyle.None;
             UpdateLicenseUI();
 
-            if (Runtime.Backend.LicenseManager.IsInteractLicenseInstalled() != Runtime.Backend.LicenseManager.XrSuiteLicenseStatus.NotInstalled)
+            if (RuntimeLicenseManager.IsInteractLicenseInstalled() != RuntimeLicenseManager.XrSuiteLicenseStatus.NOT_ACTIVATED)
             {
                 ShowDetailsTitle(true);
                 // On success the state and page are reset. Either way, UpdateInteractLicense then
@@ -306,7 +312,7 @@ namespace VeldaRa.GUI
                     return;
                 }
 
-                if (Runtime.Backend.LicenseManager.InteractDeactivationRequestToFile(_Path, out var reason))
+                if (RuntimeLicenseManager.InteractDeactivationRequestToFile(_Path, out var reason))
                 {
                     EditorUtility.DisplayDialog("Deactivation successful",
                         "Please send the file to support@vendor.example", "Ok");
@@ -459,8 +465,8 @@ namespace VeldaRa.GUI
         private void UpdateLicenseUI()
         {
             // Get license install state
-            var licenseStatus = Runtime.Backend.LicenseManager.IsInteractLicenseInstalled();
-            m_interactLicenseState = licenseStatus != Runtime.Backend.LicenseManager.XrSuiteLicenseStatus.NotInstalled
+            var licenseStatus = RuntimeLicenseManager.IsInteractLicenseInstalled();
+            m_interactLicenseState = licenseStatus != RuntimeLicenseManager.XrSuiteLicenseStatus.NOT_ACTIVATED
                 ? LicenseState.INSTALLED
                 : LicenseState.NOT_INSTALLED;
             var greenColor = new StyleColor(
@@ -472,7 +478,7 @@ namespace VeldaRa.GUI
             // Green is used only when the status is exactly Installed, while the state above
             // counts every status except NotInstalled as installed. A status that is neither would
             // be marked installed yet coloured red.
-            m_interactLicenseValidity.style.color = licenseStatus == Runtime.Backend.LicenseManager.XrSuiteLicenseStatus.Installed ? greenColor : red;
+            m_interactLicenseValidity.style.color = licenseStatus == RuntimeLicenseManager.XrSuiteLicenseStatus.VALID ? greenColor : red;
             if (m_interactLicenseState == LicenseState.INSTALLED)
             {
                 // The install button doubles as the uninstall button, and the update button is
@@ -528,7 +534,7 @@ namespace VeldaRa.GUI
             m_productKeyField.value = m_productKeyField.value.Trim();
             if (IsCorrectProductKey())
             {
-                res = Runtime.Backend.LicenseManager.ActivateInteractProductKey(m_productKeyField.value, p_activateNow, out var failureReason);
+                res = RuntimeLicenseManager.ActivateInteractProductKey(m_productKeyField.value, p_activateNow, out var failureReason);
 
                 if (res)
                 {
@@ -557,7 +563,7 @@ namespace VeldaRa.GUI
             var res = false;
             p_reason = string.Empty;
 
-            res = Runtime.Backend.LicenseManager.UninstallInteractLicense(out p_reason);
+            res = RuntimeLicenseManager.UninstallInteractLicense(out p_reason);
 
             return res;
         }
@@ -569,7 +575,7 @@ namespace VeldaRa.GUI
         {
             var result = "Oh no! Your license is invalid or expired. Contact us at support@vendor.example so we can help you.";
 
-            result = Runtime.Backend.LicenseManager.GetInteractLicenseValidityText();
+            result = RuntimeLicenseManager.GetInteractLicenseValidityText();
             
             return result;
         }

@@ -352,7 +352,7 @@ namespace Dalnedex.Runtime.Backend
 
         /// <summary>
         /// Both modes make the same CheckLicense call, which also refreshes s_licenseDefinition.
-        /// NOERROR or WARNING counts as a pass and is cached. Any other return leaves both flags
+        /// SUCCEEDED or WARNING counts as a pass and is cached. Any other return leaves both flags
         /// false.
         /// </summary>
         private static bool CheckInteractLicenseInternal(out string p_reason)
@@ -365,7 +365,7 @@ namespace Dalnedex.Runtime.Backend
             if (LicenseMode == XrSuiteLicenseMode.LIME_LM_SERVER)
             {
                 var licenseTestResult=LSLicenseXRSuite.CheckLicense(out s_licenseDefinition, out p_reason);
-                if (licenseTestResult is LSLicenseXRSuite.LicenseReturn.NOERROR or LSLicenseXRSuite.LicenseReturn.WARNING)
+                if (licenseTestResult is LSLicenseXRSuite.LicenseReturn.SUCCEEDED or LSLicenseXRSuite.LicenseReturn.WARNING)
                 {
                     s_isLicenseChecked = true;
                     s_isLicenseTested = true;
@@ -375,7 +375,7 @@ namespace Dalnedex.Runtime.Backend
             else if (LicenseMode == XrSuiteLicenseMode.LIME_LM_NODELOCK)
             {
                 var licenseTestResult = LSLicenseXRSuite.CheckLicense(out s_licenseDefinition, out p_reason);
-                if (licenseTestResult is LSLicenseXRSuite.LicenseReturn.NOERROR or LSLicenseXRSuite.LicenseReturn.WARNING)
+                if (licenseTestResult is LSLicenseXRSuite.LicenseReturn.SUCCEEDED or LSLicenseXRSuite.LicenseReturn.WARNING)
                 {
                     s_isLicenseChecked = true;
                     s_isLicenseTested = true;

@@ -18,7 +18,7 @@ namespace Dalnedex.Runtime.Core {
             var streamer = GetComponent<PointCloudStreamer>();
             if (streamer != null) {
                 if (ExportPath == null) {
-                    ExportPath = streamer.file_path;
+                    ExportPath = streamer.FilePath;
                     var extension = Path.GetExtension(ExportPath);
                     ExportPath = ExportPath.Substring(0, ExportPath.Length - extension.Length);
                     ExportPath += "_crop.db";
@@ -73,8 +73,8 @@ namespace Dalnedex.Runtime.Core {
             if (streamer != null) {
                 BoxSelection.server_crop(ExportPath, streamer.Manager, box_handle);
                 var dest_streamer = go.AddComponent<PointCloudStreamer>();
-                dest_streamer.file_path = ExportPath;
-                dest_streamer.Initialize();
+                dest_streamer.AbsoluteFilePath = ExportPath;
+                dest_streamer.Reload();
                 dest_streamer.LoadFile();
             }
 

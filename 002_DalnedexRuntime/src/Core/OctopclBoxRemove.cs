@@ -43,7 +43,7 @@ namespace Dalnedex.Runtime.Core {
             var streamer = GetComponent<PointCloudStreamer>();
             if (streamer != null) {
                 BoxSelection.server_remove_points(streamer.Manager, box_handle);
-                streamer.Initialize();
+                streamer.Reload();
                 streamer.LoadFile();
             }
 

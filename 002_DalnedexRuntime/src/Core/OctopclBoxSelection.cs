@@ -26,11 +26,11 @@ namespace Dalnedex.Runtime.Core {
         }
 
         void OnEnable() {
-            appearance.material.EnableKeyword("OCTOPCL_BOX_SELECTION");
+            appearance.Material.EnableKeyword("OCTOPCL_BOX_SELECTION");
         }
 
         void OnDisable() {
-            appearance.material.DisableKeyword("OCTOPCL_BOX_SELECTION");
+            appearance.Material.DisableKeyword("OCTOPCL_BOX_SELECTION");
         }
 
         public virtual void Init() {
@@ -67,11 +67,11 @@ namespace Dalnedex.Runtime.Core {
         }
 
         public void UpdateBox() {
-            appearance.material.SetVector("_BoxOrigin", box.origin);
-            appearance.material.SetVector("_BoxTop", box.top);
-            appearance.material.SetMatrix("_BoxWorld", box.pos_world);
-            appearance.material.SetColor("_selectionColorIn", colorIn);
-            appearance.material.SetColor("_selectionColorOut", colorOut);
+            appearance.Material.SetVector("_BoxOrigin", box.origin);
+            appearance.Material.SetVector("_BoxTop", box.top);
+            appearance.Material.SetMatrix("_BoxWorld", box.pos_world);
+            appearance.Material.SetColor("_selectionColorIn", colorIn);
+            appearance.Material.SetColor("_selectionColorOut", colorOut);
         }
 
         void Update() {

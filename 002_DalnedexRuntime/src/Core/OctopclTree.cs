@@ -81,16 +81,16 @@ namespace Dalnedex.Runtime.Core
         }
         public bool LoadFile()
         {
-            if (file_path == "")
+            if (FilePath == "")
                 return false;
-            if (! Importer.IsValidExtension(file_path))
+            if (! Importer.IsValidExtension(FilePath))
             {
                 Debug.LogError("octopcl bad file extension");
                 return false;
 
             }
             if (validManager() == false) return false;
-            Importer.Import(Manager, file_path, invert_YZ);
+            Importer.Import(Manager, FilePath, invert_YZ);
             return true;
         }
 
@@ -173,46 +173,46 @@ namespace Dalnedex.Runtime.Core
         }
         public bool LoadFileAndApplyTransform(double x, double y, double z, double qx, double qy, double qz, double qw)
         {
-            if (file_path == "")
+            if (FilePath == "")
                 return false;
-            if (!Importer.IsValidExtension(file_path))
+            if (!Importer.IsValidExtension(FilePath))
             {
                 Debug.LogError("octopcl bad file extension");
                 return false;
 
             }
             if (validManager() == false) return false;
-            Importer.import_and_transform(manager, file_path, invert_YZ, x, y, z, qx, qy, qz, qw);
+            Importer.import_and_transform(manager, FilePath, invert_YZ, x, y, z, qx, qy, qz, qw);
             return true;
         }
 
         public bool SaveFile()
         {
-            if (file_path == "")
+            if (FilePath == "")
                 return false;
-            if (!Exporter.IsValidExtension(file_path))
+            if (!Exporter.IsValidExtension(FilePath))
             {
                 Debug.LogError("octopcl bad file extension");
                 return false;
 
             }
             if (validManager() == false) return false;
-            Exporter.Export(Manager, file_path, invert_YZ);
+            Exporter.Export(Manager, FilePath, invert_YZ);
             return true;
         }
 
         public bool SaveFileAndApplyTransform(double x, double y, double z, double qx, double qy, double qz, double qw)
         {
-            if (file_path == "")
+            if (FilePath == "")
                 return false;
-            if (!Exporter.IsValidExtension(file_path))
+            if (!Exporter.IsValidExtension(FilePath))
             {
                 Debug.LogError("octopcl bad file extension");
                 return false;
 
             }
             if (validManager() == false) return false;
-            Exporter.export_and_transform(manager, file_path, invert_YZ, x, y, z, qx, qy, qz, qw);
+            Exporter.export_and_transform(manager, FilePath, invert_YZ, x, y, z, qx, qy, qz, qw);
             return true;
         }
 
@@ -262,7 +262,7 @@ namespace Dalnedex.Runtime.Core
                 Octree.node_free_pc(Manager, keys[k]);
             }
             PointCloudFields app = GetComponent<PointCloudFields>();
-            app.field = Field.None;
+            app.Field = Field.None;
             pc_gos = gos.ToArray();
 
             this.buildFastAccess();
@@ -549,6 +549,7 @@ namespace Dalnedex.Runtime.Core
         {
             PointCloudAppearance app = GetComponent<PointCloudAppearance>();
             app.UpdateMaterial();
+            material = app.Material;
             this.checkLicence();
         }
 
@@ -668,7 +669,7 @@ namespace Dalnedex.Runtime.Core
                 UpdateShader();
             }
 
-            if (pointCount == 0 && !String.IsNullOrEmpty(this.file_path))
+            if (pointCount == 0 && !String.IsNullOrEmpty(this.FilePath))
                 DestroyImmediate(gameObject);
 
         }

@@ -152,7 +152,7 @@ namespace Dalnedex.Runtime.Core
       foreach (PointCloudStreamer pcs in all_objects)
       {
         if (pcs.name != name)
-          if (Application.dataPath + pcs.FilePath == FilePath)
+          if (pcs.FilePath == FilePath)
           {
             Debug.LogWarning("Point cloud file " + FilePath +
                            " is already loaded in scene and might cause crashes. Consider deleting one of the two instances.");

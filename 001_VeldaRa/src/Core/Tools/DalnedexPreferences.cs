@@ -49,7 +49,7 @@ namespace VeldaRa.Core.Tools
             var preferences = AssetDatabase.LoadAssetAtPath<DalnedexPreferences>(PREFERENCE_PATH);
             if (preferences == null)
             {
-                Directory.CreateDirectory(Path.GetFullPath(PREFERENCE_PATH));
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(PREFERENCE_PATH)));
                 preferences = CreateInstance<DalnedexPreferences>();
                 preferences.m_colorIn = Color.red;
                 preferences.m_colorOut = Color.white;

@@ -23,7 +23,7 @@ namespace VeldaRa.Core.Tools
            
             // The distance field must already have been computed; otherwise this throws before any
             // object is created.
-            if (!l_pclFields.IsFieldAvailable(Field.Distance))
+            if (!l_pclFields.GetFieldAvailable(Field.Distance))
             {
                 throw new NullReferenceException("PointCloudDistanceCrop.Crop(). OctopclField Distance isn't available, consider compute distance first.");
             }

@@ -257,7 +257,7 @@ namespace VeldaRa.Core.Tools
         {
             if (s_toolbarText == null)
             {
-                s_toolbarText = new GUIStyle(GUI.skin.box)
+                s_toolbarText = new GUIStyle(UnityEngine.GUI.skin.box)
                 {
                     alignment = TextAnchor.MiddleCenter,
                     margin = new RectOffset(0, 0, 0, 0),
@@ -480,7 +480,7 @@ namespace VeldaRa.Core.Tools
                 return;
             }
 
-            var database = Path.ChangeExtension(Application.dataPath + s_pointCloud.file_path, null) + "_crop_"
+            var database = Path.ChangeExtension(s_pointCloud.FilePath, null) + "_crop_"
                 + GetTimestamp(DateTime.Now) + ".db";
 
             if (s_current.Crop(database))

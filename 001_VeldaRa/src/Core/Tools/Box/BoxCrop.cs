@@ -25,7 +25,7 @@ namespace VeldaRa.Core.Tools.Box
 
 		public void Init()
 		{
-			m_boxSelection.ExportPath = m_pcl.file_path;
+			m_boxSelection.ExportPath = m_pcl.FilePath;
 			m_boxSelection.ExportPath = System.IO.Path.GetFileNameWithoutExtension(m_boxSelection.ExportPath);
 			m_boxSelection.ExportPath += "_crop.db";
 			m_boxSelection.Init();
@@ -88,8 +88,8 @@ namespace VeldaRa.Core.Tools.Box
 				Dalnedex.Runtime.Core.BoxSelection.server_crop(m_boxSelection.ExportPath, pointCloudStreamer.Manager, box);
 
 				PointCloudStreamer newStreamer = gameObject.AddComponent<PointCloudStreamer>();
-				newStreamer.file_path = m_boxSelection.ExportPath.Replace(Application.dataPath, "");
-				newStreamer.Initialize();
+				newStreamer.AbsoluteFilePath = m_boxSelection.ExportPath;
+				newStreamer.Reload();
 				newStreamer.LoadFile();
 			}
             Dalnedex.Runtime.Core.BoxSelection.delete_box(box);
