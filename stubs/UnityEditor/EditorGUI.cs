@@ -205,7 +205,8 @@ namespace UnityEditor
             if (EditorGUI.Input(l_label, ref l_input) || (l_label != property.name && EditorGUI.Input(property.name, ref l_input)))
                 property.SetFromInput(l_input);
             object l_shown = property.boxedValue;
-            EditorGUI.Report(l_label, l_shown is Object l_object ? (l_object != null ? l_object.name : "None") : l_shown);
+            if (property.propertyType == SerializedPropertyType.ObjectReference) l_shown = l_shown is Object l_object && l_object ? l_object.name : "None";
+            EditorGUI.Report(l_label, l_shown);
             return false;
         }
 

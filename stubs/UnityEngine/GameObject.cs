@@ -28,6 +28,8 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)m_components[0];
+        /// <summary>The GameObject itself, as in Unity.</summary>
+        public GameObject gameObject => this;
 
         internal bool activeInHierarchy => !m_destroyed && !m_isAsset;
 

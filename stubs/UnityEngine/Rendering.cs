@@ -177,7 +177,7 @@ namespace UnityEngine
                 foreach (string file in Directory.EnumerateFiles(dir, "*.shader", SearchOption.AllDirectories))
                 {
                     string text = File.ReadAllText(file);
-                    Match m = Regex.Match(text, "^\\s*Shader\\s+\"([^\"]*)\"");
+                    Match m = Regex.Match(text, "^\\s*Shader\\s+\"([^\"]*)\"", RegexOptions.Multiline);
                     if (!m.Success || m.Groups[1].Value != name) continue;
                     Match props = Regex.Match(text, "Properties\\s*\\{((?:[^{}]|\\{[^{}]*\\})*)\\}");
                     foreach (Match p in Regex.Matches(props.Groups[1].Value, "^\\s*(?:\\[[^\\]]*\\]\\s*)*(\\w+)\\s*\\(", RegexOptions.Multiline))

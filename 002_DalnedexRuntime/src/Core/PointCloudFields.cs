@@ -156,8 +156,8 @@ namespace Dalnedex.Runtime.Core
 
     public Field Field
     {
-      get => field;
-      set => field = value;
+      get => this.field;
+      set => this.field = value;
     }
 
     public Gradient ColorGradient

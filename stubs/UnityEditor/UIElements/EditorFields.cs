@@ -13,7 +13,12 @@ namespace UnityEditor.UIElements
 {
     public class ObjectField : BaseField<Object>
     {
-        public ObjectField() : base(null) => allowSceneObjects = true;
+        public ObjectField() : base(null)
+        {
+            allowSceneObjects = true;
+            // Shown as Unity shows it: "name (Type)", or "None (objectType)" when empty.
+            format = () => value == null ? $"None ({objectType?.Name})" : $"{value.name} ({value.GetType().Name})";
+        }
 
         public bool allowSceneObjects { get; set; }
 

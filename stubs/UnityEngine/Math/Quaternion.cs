@@ -57,9 +57,9 @@ namespace UnityEngine
         internal static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
         {
             Vector3 f = Vector3.Normalized(forward);
-            if (f == Vector3.zero) return identity;
+            if (f.magnitude == 0f) return identity;
             Vector3 r = Vector3.Normalized(Vector3.Cross(upwards, f));
-            if (r == Vector3.zero) // forward parallel to up: any right axis perpendicular to forward
+            if (r.magnitude == 0f) // forward parallel to up: any right axis perpendicular to forward
                 r = Vector3.Normalized(Vector3.Cross(Math.Abs(f.x) < 0.9f ? Vector3.right : Vector3.forward, f));
             Vector3 u = Vector3.Cross(f, r);
             return FromBasis(r, u, f);

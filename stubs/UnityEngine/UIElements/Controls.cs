@@ -75,6 +75,7 @@ namespace UnityEngine.UIElements
     {
         string label { get; set; }
         object boxedValue { get; }
+        string valueText { get; }
         bool readOnly { get; }
         bool TrySetValueFromString(string p_text, bool p_notify);
     }
@@ -85,6 +86,9 @@ namespace UnityEngine.UIElements
 
         /// <summary>Turns typed text into a value; set by each field type (null: not typeable).</summary>
         internal Func<string, TValueType> parse;
+
+        /// <summary>How the field shows its value, when a field type sets it (else the printer's form).</summary>
+        internal Func<string> format;
 
         internal BaseField(TValueType p_initial) => m_value = p_initial;
 
@@ -109,6 +113,7 @@ namespace UnityEngine.UIElements
 
         string IFieldView.label { get => label; set => label = value; }
         object IFieldView.boxedValue => value;
+        string IFieldView.valueText => format?.Invoke();
         bool IFieldView.readOnly => readOnly;
 
         bool IFieldView.TrySetValueFromString(string p_text, bool p_notify)

@@ -2,7 +2,7 @@
 // draws it instead). Internal; the editor stand-in calls VisualTreePrinter.Print(root) when a window
 // is shown. One line per element, indented two spaces per depth:
 //   Type #name "text or field label" = value (image name) [read-only] [disabled] [hidden]
-// Values: strings quoted, toggles [x] / [ ], objects as name (Type) or None. A hidden element
+// Values: strings quoted, toggles [x] / [ ], objects as name (Type) or None (objectType). A hidden element
 // (display None) is printed with [hidden] and without its children.
 using System;
 using System.Globalization;
@@ -35,7 +35,7 @@ namespace UnityEngine.UIElements
             {
                 if (!string.IsNullOrEmpty(l_field.label))
                     l_line.Append(' ').Append(Quote(l_field.label));
-                l_line.Append(" = ").Append(Value(l_field.boxedValue));
+                l_line.Append(" = ").Append(l_field.valueText ?? Value(l_field.boxedValue ?? (p_element is TextField ? "" : null)));
                 if (l_field.readOnly)
                     l_line.Append(" [read-only]");
             }
