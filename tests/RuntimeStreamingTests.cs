@@ -251,5 +251,21 @@ namespace Dalnedex.Tests
             Assert.Equal(160ul, l_cropped.GetComponent<PointCloudStreamer>().pointCount);
             Assert.Equal(l_streamer.GetComponent<PointCloudAppearance>().appearance, l_cropped.GetComponent<PointCloudAppearance>().appearance);
         }
+
+        [Fact]
+        public void CrossSectionPublishesItsPlaneWhileEnabled()
+        {
+            var l_go = new GameObject("section");
+            l_go.transform.position = new Vector3(0, 2, 0);
+            l_go.AddComponent<PointCloudCrossSection>();
+            Assert.Equal(1, Shader.GetGlobalInt("_cuttingOn"));
+
+            HostLoop.Step();
+            Vector4 l_plane = Shader.GetGlobalVector("_planeEquation");
+            Assert.Equal(new[] { 0f, -1f, 0f, -2f }, new[] { l_plane.x, l_plane.y, l_plane.z, l_plane.w }.Select(p_value => (float)Math.Round(p_value, 4)));
+
+            UnityEngine.Object.DestroyImmediate(l_go);
+            Assert.Equal(0, Shader.GetGlobalInt("_cuttingOn"));
+        }
     }
 }
