@@ -9,12 +9,15 @@
 // open list, then destroys it (OnDisable, OnDestroy).
 // Stand-in-only hooks (internal): EditorWindow.s_open (the open windows, oldest first);
 // window.Print() prints that window's screen now (e.g. after a host clicked one of its buttons);
+// EditorWindow.HostCall(Action) runs a host action with the printing of shown windows deferred to
+// its end (ExecuteMenuItem runs its item through it);
 // SceneView.SceneGui(Event e) runs one scene GUI pass: Event.current = e (a Repaint event when null),
 // then the duringSceneGui event with the scene view (window.SendEvent(e) on the scene view does the
 // same; on another window SendEvent runs its OnGUI, if it has one).
 // SceneView.lastActiveSceneView is made on first access, with a hidden camera GameObject
-// ("SceneCamera", HideAndDontSave, CameraType.SceneView) placed from pivot, rotation and size
-// (orthographic: orthographicSize = size; perspective: at size / tan(fov / 2) behind the pivot).
+// ("SceneCamera", HideAndDontSave, CameraType.SceneView; made again if destroyed) placed from pivot,
+// rotation and size (orthographic: orthographicSize = size; perspective: at size / tan(fov / 2)
+// behind the pivot).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -149,19 +152,32 @@ namespace UnityEditor
         {
             get
             {
-                if (s_last) return s_last;
-                s_last = CreateInstance<SceneView>();
-                var l_go = new GameObject("SceneCamera") { hideFlags = HideFlags.HideAndDontSave };
-                s_last.m_camera = l_go.AddComponent<Camera>();
-                s_last.m_camera.cameraType = CameraType.SceneView;
-                s_last.titleContent = new GUIContent("Scene");
-                s_last.MarkShownWithoutPrint();
-                s_last.PlaceCamera();
+                if (!s_last)
+                {
+                    s_last = CreateInstance<SceneView>();
+                    s_last.titleContent = new GUIContent("Scene");
+                    s_last.MarkShownWithoutPrint();
+                }
                 return s_last;
             }
         }
 
-        public Camera camera => m_camera;
+        /// <summary>The scene camera, made again if something destroyed it (a host emptying the scene).</summary>
+        public Camera camera
+        {
+            get
+            {
+                if (!m_camera)
+                {
+                    var l_go = new GameObject("SceneCamera") { hideFlags = HideFlags.HideAndDontSave };
+                    m_camera = l_go.AddComponent<Camera>();
+                    m_camera.cameraType = CameraType.SceneView;
+                    PlaceCamera();
+                }
+                return m_camera;
+            }
+        }
+
         public Vector3 pivot { get => m_pivot; set { m_pivot = value; PlaceCamera(); } }
         public Quaternion rotation { get => m_rotation; set { m_rotation = value; PlaceCamera(); } }
         public float size { get => m_size; set { m_size = value; PlaceCamera(); } }
@@ -181,7 +197,11 @@ namespace UnityEditor
 
         void PlaceCamera()
         {
-            if (!m_camera) return;
+            if (!m_camera)
+            {
+                _ = camera;
+                return;
+            }
             m_camera.orthographic = m_orthographic;
             m_camera.orthographicSize = m_size;
             float l_distance = m_orthographic ? m_size : m_size / (float)Math.Tan(m_camera.fieldOfView * Math.PI / 360.0);
