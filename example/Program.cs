@@ -72,13 +72,8 @@ namespace Dalnedex.Example
                 Path.Combine(l_package, "Runtime", "bin", "Plugins", "x86_64", "octopclenc.exe"));
         }
 
-        private static string FindCheckout()
-        {
-            string l_dir = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(l_dir, "001_VeldaRa")))
-                l_dir = Path.GetDirectoryName(l_dir.TrimEnd('/'));
-            return l_dir;
-        }
+        private static string FindCheckout() => typeof(Program).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
+            .First(p_attribute => p_attribute.Key == "Checkout").Value;
 
         private static void Link(string p_target, string p_link)
         {

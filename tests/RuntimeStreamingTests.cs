@@ -14,61 +14,6 @@ namespace Dalnedex.Tests
 {
     public class RuntimeStreamingTests : HostedTest
     {
-        private static string MakeDb(string p_name, IList<TestPoint> p_points)
-        {
-            string l_pts = WritePts(p_name + ".pts", p_points);
-            IntPtr l_importer = Importer.CreateOctreeDB();
-            Importer.CreateDBFilePath(l_importer, l_pts, "Assets/StreamingAssets/" + p_name + ".db");
-            Importer.Delete(l_importer);
-            return Path.Combine(Application.streamingAssetsPath, p_name + ".db");
-        }
-
-        private static PointCloudStreamer LoadStreamer(string p_name)
-        {
-            var l_streamer = new GameObject(p_name).AddComponent<PointCloudStreamer>();
-            l_streamer.StreamingAssetsFilePath = p_name + ".db";
-            l_streamer.PointBudget = 1000000;
-            l_streamer.minProjectedSize = 0;
-            Assert.True(l_streamer.Reload());
-            Assert.True(l_streamer.LoadFile());
-            l_streamer.Initialize();
-            return l_streamer;
-        }
-
-        /// <summary>
-        /// Renders a few frames: each build adds at most downstreamChunk new nodes.
-        /// </summary>
-        private static void RenderFrames(Camera p_camera)
-        {
-            for (int i = 0; i < 20; i++)
-                p_camera.Render();
-        }
-
-        private static Camera CameraAt(Vector3 p_position)
-        {
-            var l_camera = new GameObject("camera").AddComponent<Camera>();
-            l_camera.transform.position = p_position;
-            return l_camera;
-        }
-
-        /// <summary>
-        /// Vertices (in world space) and colours of the streamer's shown meshes.
-        /// </summary>
-        private static List<KeyValuePair<Vector3, Color32>> Shown(Component p_cloud)
-        {
-            var l_shown = new List<KeyValuePair<Vector3, Color32>>();
-            foreach (GameObject l_go in GameObject.s_scene.Where(p_go => p_go.transform.parent == p_cloud.transform))
-            {
-                if (!l_go.GetComponent<MeshRenderer>().enabled) continue;
-                Mesh l_mesh = l_go.GetComponent<MeshFilter>().sharedMesh;
-                Color32[] l_colors = l_mesh.colors32;
-                Vector3[] l_vertices = l_mesh.vertices;
-                for (int i = 0; i < l_vertices.Length; i++)
-                    l_shown.Add(new KeyValuePair<Vector3, Color32>(l_go.transform.TransformPoint(l_vertices[i]), l_colors[i]));
-            }
-            return l_shown;
-        }
-
         private static Color32 ColourNear(List<KeyValuePair<Vector3, Color32>> p_shown, Vector3 p_point) =>
             p_shown.OrderBy(p => (p.Key - p_point).magnitude).First().Value;
 

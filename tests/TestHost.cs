@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using Dalnedex.Runtime.Core;
 using UnityEngine;
 using Xunit;
 
@@ -43,6 +44,26 @@ namespace Dalnedex.Tests
         protected static string Project => s_project;
 
         /// <summary>
+        /// Runs p_action with p_answers as the terminal's input (one line per dialog or file panel)
+        /// and returns what it printed.
+        /// </summary>
+        protected static string Run(string p_answers, Action p_action)
+        {
+            TextWriter l_out = Console.Out;
+            TextReader l_in = Console.In;
+            var l_printed = new StringWriter();
+            Console.SetOut(l_printed);
+            Console.SetIn(new StringReader(p_answers));
+            try { p_action(); }
+            finally
+            {
+                Console.SetOut(l_out);
+                Console.SetIn(l_in);
+            }
+            return l_printed.ToString();
+        }
+
+        /// <summary>
         /// nx*ny*nz points on a grid with the given spacing, coloured by their grid position.
         /// </summary>
         protected static List<TestPoint> Grid(int p_nx, int p_ny, int p_nz, float p_spacing)
@@ -70,6 +91,67 @@ namespace Dalnedex.Tests
                 p.x, p.y, p.z, p.r, p.g, p.b)));
             File.WriteAllLines(l_path, l_lines);
             return l_path;
+        }
+
+        /// <summary>
+        /// Makes Assets/StreamingAssets/<name>.db from the points through the runtime's importer.
+        /// </summary>
+        protected static string MakeDb(string p_name, IList<TestPoint> p_points)
+        {
+            string l_pts = WritePts(p_name + ".pts", p_points);
+            IntPtr l_importer = Importer.CreateOctreeDB();
+            Importer.CreateDBFilePath(l_importer, l_pts, "Assets/StreamingAssets/" + p_name + ".db");
+            Importer.Delete(l_importer);
+            return Path.Combine(Application.streamingAssetsPath, p_name + ".db");
+        }
+
+        /// <summary>
+        /// A streamer on <name>.db, loaded and initialised, showing every point it is given.
+        /// </summary>
+        protected static PointCloudStreamer LoadStreamer(string p_name)
+        {
+            var l_streamer = new GameObject(p_name).AddComponent<PointCloudStreamer>();
+            l_streamer.StreamingAssetsFilePath = p_name + ".db";
+            l_streamer.PointBudget = 1000000;
+            l_streamer.minProjectedSize = 0;
+            Assert.True(l_streamer.Reload());
+            Assert.True(l_streamer.LoadFile());
+            l_streamer.Initialize();
+            return l_streamer;
+        }
+
+        /// <summary>
+        /// Vertices (in world space) and colours of the streamer's shown meshes.
+        /// </summary>
+        protected static List<KeyValuePair<Vector3, Color32>> Shown(Component p_cloud)
+        {
+            var l_shown = new List<KeyValuePair<Vector3, Color32>>();
+            foreach (GameObject l_go in GameObject.s_scene.Where(p_go => p_go.transform.parent == p_cloud.transform))
+            {
+                if (!l_go.GetComponent<MeshRenderer>().enabled) continue;
+                Mesh l_mesh = l_go.GetComponent<MeshFilter>().sharedMesh;
+                Color32[] l_colors = l_mesh.colors32;
+                Vector3[] l_vertices = l_mesh.vertices;
+                for (int i = 0; i < l_vertices.Length; i++)
+                    l_shown.Add(new KeyValuePair<Vector3, Color32>(l_go.transform.TransformPoint(l_vertices[i]), l_colors[i]));
+            }
+            return l_shown;
+        }
+
+        /// <summary>
+        /// Renders a few frames: each build adds at most downstreamChunk new nodes.
+        /// </summary>
+        protected static void RenderFrames(Camera p_camera)
+        {
+            for (int i = 0; i < 20; i++)
+                p_camera.Render();
+        }
+
+        protected static Camera CameraAt(Vector3 p_position)
+        {
+            var l_camera = new GameObject("camera").AddComponent<Camera>();
+            l_camera.transform.position = p_position;
+            return l_camera;
         }
     }
 }

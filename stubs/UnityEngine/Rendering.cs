@@ -2,11 +2,12 @@
 // Shader, ComputeBuffer and the UnityEngine.Rendering enums. Nothing is drawn: each object keeps what
 // is set on it so that a test can read it back.
 //
-// Shader.Find(name) returns the one Shader object of that name (made on first use). A shader
-// "declares" the properties listed in the Properties block of a ShaderLab file (*.shader under the
-// project's Assets/ or Packages/ folders) whose `Shader "name"` matches; without such a file it
-// declares none. Material.HasProperty(name) is true when the material's shader declares the property
-// or when a value was set on the material under that name.
+// Shader.Find(name) returns the one Shader object of that name (made on first use) when a ShaderLab
+// file (*.shader under the project's Assets/ or Packages/ folders) has that `Shader "name"`, or for a
+// built-in shader ("Standard"); null otherwise, as in Unity. A shader "declares" the properties listed
+// in the Properties block of its file; a built-in one declares none. Material.HasProperty(name) is
+// true when the material's shader declares the property or when a value was set on the material
+// under that name.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -156,18 +157,22 @@ namespace UnityEngine
 
         Shader() { }
 
-        /// <summary>The shader of that name: one object per name, made on first use; its declared
-        /// properties come from a matching *.shader file in the project, if any.</summary>
+        /// <summary>The shader of that name: one object per name, made on first use from a matching
+        /// *.shader file in the project (its declared properties), or the built-in "Standard"; null for
+        /// an unknown name.</summary>
         public static Shader Find(string name)
         {
             if (name == null) return null;
             if (s_shaders.TryGetValue(name, out Shader s) && s) return s;
+            HashSet<string> declared = DeclaredProperties(name);
+            if (declared == null && name != "Standard") return null;
             s = new Shader { name = name };
-            s.m_declared = DeclaredProperties(name);
+            s.m_declared = declared ?? new HashSet<string>();
             s_shaders[name] = s;
             return s;
         }
 
+        /// <summary>The properties of the project's shader file of that name; null when there is none.</summary>
         static HashSet<string> DeclaredProperties(string name)
         {
             var result = new HashSet<string>();
@@ -185,7 +190,7 @@ namespace UnityEngine
                     return result;
                 }
             }
-            return result;
+            return null;
         }
 
         /// <summary>A stable id per property name for the whole run.</summary>

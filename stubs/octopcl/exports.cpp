@@ -272,12 +272,9 @@ API void octopcl_octree_get_keys(void* m, uint64_t* dst) {
     if (m && dst) for (auto& n : M(m)->nodes) *dst++ = n.first;
 }
 API uint32_t octopcl_octree_node_get_nb_pc(void* m, uint64_t key) { return nb_pc(m, key); }
-// Frees the node's index list; the manager keeps the points for whole-cloud operations.
-API void octopcl_octree_node_free_pc(void* m, uint64_t key) {
-    if (!m) return;
-    auto it = M(m)->nodes.find(key);
-    if (it != M(m)->nodes.end()) std::vector<uint32_t>().swap(it->second.idx);
-}
+// The node's points live in the manager, not in the node: nothing to free. Its index list stays, as
+// the tree's colour queries (original, distance, ambient) read the node again after its mesh is made.
+API void octopcl_octree_node_free_pc(void*, uint64_t) {}
 API uint32_t octopcl_octree_node_get_pc_size(void* m, uint64_t key, int id) { return pc_size(m, key, id); }
 API void octopcl_octree_node_get_pc_point(void* m, uint64_t key, int id, float* dst) { pc_point(m, key, id, dst); }
 API void octopcl_octree_node_get_pc_RGBA32(void* m, uint64_t key, int id, uint8_t* dst) { pc_rgba(m, key, id, dst); }

@@ -79,7 +79,7 @@ namespace VeldaRa.Core
             EditorGUILayout.LabelField("Point Count: ", m_pointCountProperty.longValue.ToString());
             EditorGUILayout.EndHorizontal();
             EditorGUILayout.IntSlider(m_pointBudgetProperty, 0, m_pointCountProperty.intValue, "Point Budget");
-            EditorGUILayout.ObjectField("View Camera: ", m_viewCameraProperty.objectReferenceValue, typeof(UnityEngine.Camera), true);
+            m_viewCameraProperty.objectReferenceValue = EditorGUILayout.ObjectField("View Camera: ", m_viewCameraProperty.objectReferenceValue, typeof(UnityEngine.Camera), true);
 
             EditorGUILayout.EndVertical();
             serializedObject.ApplyModifiedProperties();

@@ -21,6 +21,7 @@ namespace VeldaRa.Core
         public override void OnInspectorGUI()
         {
             DrawPropertiesExcluding(serializedObject, DontIncludeMe);
+            serializedObject.ApplyModifiedProperties();
         }
     }
 }

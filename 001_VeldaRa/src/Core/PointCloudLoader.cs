@@ -288,7 +288,7 @@ namespace VeldaRa.Core
         }
 
         /// <summary>
-        /// Validation runs in order. An empty path counts as a cancelled file choice. The extension
+        /// Validation runs in order. An empty path returns NO_FILE_PATH. The extension
         /// must match the list exactly and is case-sensitive, so ".E57" returns BAD_EXTENSION_FILE.
         /// Accented Latin letters in the base name return SPECIAL_CHARACTERS.
         /// </summary>
@@ -298,7 +298,7 @@ namespace VeldaRa.Core
             string[] l_filesType = new string[] { ".e57", ".pts", ".ptx", ".las", ".ply", ".db"};
             if (String.IsNullOrEmpty(p_filepath))    
             {
-                return LoadingError.ABORT_BY_USER;
+                return LoadingError.NO_FILE_PATH;
             }
             if (!l_filesType.Contains(Path.GetExtension(p_filepath)))
                 return LoadingError.BAD_EXTENSION_FILE;
@@ -319,7 +319,7 @@ namespace VeldaRa.Core
                 };
                 var streamer = go.AddComponent<PointCloudStreamer>();
                 //Conversion from .db to .dalnedex
-                streamer.StreamingAssetsFilePath = p_filepath.Replace(Application.streamingAssetsPath, "");
+                streamer.StreamingAssetsFilePath = p_filepath.Replace(Application.streamingAssetsPath + "/", "");
                 streamer.Reload();
                 if (streamer.LoadFile())
                 {

@@ -16,7 +16,7 @@ namespace VeldaRa.Core.Tools
             {
                 if (str.Contains(".prefab"))
                 {
-                    var dbpath = Path.Combine(Application.dataPath, str).Replace("Assets/", "StreamingAssets/").Replace(".prefab", ".db");
+                    var dbpath = Path.Combine(Application.dataPath, str.Replace("Assets/", "StreamingAssets/")).Replace(".prefab", ".db");
                     if (File.Exists(dbpath) && EditorUtility.DisplayDialog("Deleting db file", "Are you sure you want to remove " + dbpath + " file ?", "Ok", "Cancel"))
                     {
                         File.Delete(dbpath);

@@ -147,12 +147,12 @@ namespace VeldaRa.Core.Tools
         {
             if (Selection.activeGameObject == null)
             {
-                Desactivate();
                 if (s_pointCloud != null)
                 {
                     Selection.objects = new UnityEngine.Object[] { s_pointCloud };
                     Selection.activeGameObject = s_pointCloud.gameObject;
                 }
+                Desactivate();
             }
             else
             {
