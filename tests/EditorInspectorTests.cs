@@ -41,24 +41,6 @@ namespace Dalnedex.Tests
         }
 
         /// <summary>
-        /// Stores each point's distance to the plane z = 0 (its z) as the cloud's distance field.
-        /// </summary>
-        private static void DistanceToFloor(OctopclAbstractTree p_cloud)
-        {
-            IntPtr l_tool = Cloud2MeshTool.create_manager();
-            Vector3[] l_vertices = { new Vector3(-10, -10, 0), new Vector3(10, -10, 0), new Vector3(0, 10, 0) };
-            var l_vertexPin = GCHandle.Alloc(l_vertices, GCHandleType.Pinned);
-            var l_trianglePin = GCHandle.Alloc(new[] { 0, 1, 2 }, GCHandleType.Pinned);
-            Cloud2MeshTool.add_mesh(l_tool, 3, l_vertexPin.AddrOfPinnedObject(), IntPtr.Zero, 1, l_trianglePin.AddrOfPinnedObject(),
-                0, 0, 0, 0, 0, 0, 1, 1, 1, 1);
-            l_vertexPin.Free();
-            l_trianglePin.Free();
-            Cloud2MeshTool.setOctreeServer(l_tool, p_cloud.Manager);
-            Cloud2MeshTool.init(l_tool, 0.1f);
-            Cloud2MeshTool.distance(l_tool, p_cloud.Manager, false, 0, 0, 0, 0, 0, 0, 1);
-        }
-
-        /// <summary>
         /// An in-core octree of the points, in their own coordinates.
         /// </summary>
         private static OctopclTree LoadTree(string p_name, List<TestPoint> p_points)
@@ -241,6 +223,9 @@ namespace Dalnedex.Tests
             Assert.Equal(new[] { 4.5f, 4.5f }, l_values("_GradientSize"));
             Draw(l_editor, "Auto Gradient Size", null);
             Assert.Equal(new[] { 2f, 3f }, l_values("_GradientSize"));
+            Draw(l_editor, "Gradient Texture", new Gradient { colorKeys = new[] { new GradientColorKey(Color.black, 0), new GradientColorKey(Green, 1) } });
+            var l_baked = (Texture2D)l_appearances[1].Material.GetTexture("_GradientTex");
+            Assert.Equal(new[] { Color.black, Green }, new[] { l_baked.GetPixel(0, 0), l_baked.GetPixel(255, 0) });
 
             Draw(l_editor, "Color", "Uniform Color");
             Draw(l_editor, "Uniform Color", Green);

@@ -62,19 +62,7 @@ namespace Dalnedex.Tests
         {
             MakeDb("dist", Grid(4, 4, 4, 1.0f));
             PointCloudStreamer l_streamer = LoadStreamer("dist");
-            // A plane at z = 0: each point's distance is its z.
-            IntPtr l_tool = Cloud2MeshTool.create_manager();
-            Vector3[] l_vertices = { new Vector3(-10, -10, 0), new Vector3(10, -10, 0), new Vector3(0, 10, 0) };
-            int[] l_triangles = { 0, 1, 2 };
-            var l_vertexPin = System.Runtime.InteropServices.GCHandle.Alloc(l_vertices, System.Runtime.InteropServices.GCHandleType.Pinned);
-            var l_trianglePin = System.Runtime.InteropServices.GCHandle.Alloc(l_triangles, System.Runtime.InteropServices.GCHandleType.Pinned);
-            Cloud2MeshTool.add_mesh(l_tool, 3, l_vertexPin.AddrOfPinnedObject(), IntPtr.Zero, 1, l_trianglePin.AddrOfPinnedObject(),
-                0, 0, 0, 0, 0, 0, 1, 1, 1, 1);
-            l_vertexPin.Free();
-            l_trianglePin.Free();
-            Cloud2MeshTool.setOctreeServer(l_tool, l_streamer.Manager);
-            Cloud2MeshTool.init(l_tool, 0.1f);
-            Cloud2MeshTool.distance(l_tool, l_streamer.Manager, false, 0, 0, 0, 0, 0, 0, 1);
+            DistanceToFloor(l_streamer);
 
             var l_fields = l_streamer.GetComponent<PointCloudFields>();
             Assert.True(l_streamer.LoadFile());

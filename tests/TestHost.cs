@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using Dalnedex.Runtime.Core;
 using UnityEngine;
 using Xunit;
@@ -42,6 +43,25 @@ namespace Dalnedex.Tests
         }
 
         protected static string Project => s_project;
+
+        /// <summary>
+        /// Stores each point's distance to the plane z = 0 (its z) as the cloud's distance field.
+        /// </summary>
+        protected static void DistanceToFloor(OctopclAbstractTree p_cloud)
+        {
+            IntPtr l_tool = Cloud2MeshTool.create_manager();
+            Vector3[] l_vertices = { new Vector3(-10, -10, 0), new Vector3(10, -10, 0), new Vector3(0, 10, 0) };
+            var l_vertexPin = GCHandle.Alloc(l_vertices, GCHandleType.Pinned);
+            var l_trianglePin = GCHandle.Alloc(new[] { 0, 1, 2 }, GCHandleType.Pinned);
+            Cloud2MeshTool.add_mesh(l_tool, 3, l_vertexPin.AddrOfPinnedObject(), IntPtr.Zero, 1, l_trianglePin.AddrOfPinnedObject(),
+                0, 0, 0, 0, 0, 0, 1, 1, 1, 1);
+            l_vertexPin.Free();
+            l_trianglePin.Free();
+            Cloud2MeshTool.setOctreeServer(l_tool, p_cloud.Manager);
+            Cloud2MeshTool.init(l_tool, 0.1f);
+            Cloud2MeshTool.distance(l_tool, p_cloud.Manager, false, 0, 0, 0, 0, 0, 0, 1);
+        }
+
 
         /// <summary>
         /// Runs p_action with p_answers as the terminal's input (one line per dialog or file panel)

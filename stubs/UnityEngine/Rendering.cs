@@ -304,7 +304,19 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
-        public Texture2D(int width, int height) { this.width = width; this.height = height; }
+        Color[] m_pixels;
+
+        public Texture2D(int width, int height)
+        {
+            this.width = width;
+            this.height = height;
+            m_pixels = new Color[width * height];
+        }
+
+        public void SetPixel(int x, int y, Color color) => m_pixels[y * width + x] = color;
+        public Color GetPixel(int x, int y) => m_pixels[y * width + x];
+        /// <summary>Uploads the pixels to the GPU in Unity; here they are already where GetPixel reads.</summary>
+        public void Apply() { }
     }
 
     public class TextAsset : Object

@@ -1,8 +1,8 @@
 /*
  * Rendering-style and colouring enums with explicit values, and the appearance component of streamed
  * and in-core octrees. The streamer enables shadows only when Colors is Lit. UpdateMaterial pushes
- * the chosen appearance, colours, splat sizes, gradient, post-process and shadow settings to the
- * material that OctopclAbstractAppearance owns.
+ * the chosen appearance, colours, splat sizes, gradient (baked into a texture), post-process and shadow
+ * settings to the material that OctopclAbstractAppearance owns.
  */
 using UnityEngine;
 
@@ -57,13 +57,16 @@ namespace Dalnedex.Runtime.Core
     [SerializeField] [HideInInspector] private PostProcess m_postProcess = PostProcess.NONE;
     [SerializeField] [HideInInspector] private float m_edlRadius = 1.4f;
     [SerializeField] [HideInInspector] private float m_edlMagnitude = 100.0f;
-    [SerializeField] [HideInInspector] private Texture m_gradientTexture = null;
+    private Texture2D m_gradientTexture;
 
     public bool ReceiveShadows => m_receiveShadows;
     public bool CastShadows => m_castShadows;
 
     public float _splat_size { get => m_splatSize; set => m_splatSize = value; }
-    public Texture _gradientTx { get => m_gradientTexture; set => m_gradientTexture = value; }
+    /// <summary>
+    /// The gradient baked by UpdateMaterial into the material's gradient texture.
+    /// </summary>
+    public Texture2D _gradientTx { get => m_gradientTexture; set => m_gradientTexture = value; }
     public float _gradientSize { get => m_gradientSize; set => m_gradientSize = value; }
     public float _edlMagnitude { get => m_edlMagnitude; set => m_edlMagnitude = value; }
     public float _edlRadius { get => m_edlRadius; set => m_edlRadius = value; }
@@ -104,8 +107,12 @@ namespace Dalnedex.Runtime.Core
       m_material.SetInt("_PostProcess", (int)m_postProcess);
       m_material.SetFloat("_EdlRadius", m_edlRadius);
       m_material.SetFloat("_EdlMagnitude", m_edlMagnitude);
-      if (m_gradientTexture != null)
-        m_material.SetTexture("_GradientTex", m_gradientTexture);
+      if (m_gradientTexture == null)
+        m_gradientTexture = new Texture2D(256, 1);
+      for (int i = 0; i < m_gradientTexture.width; i++)
+        m_gradientTexture.SetPixel(i, 0, m_gradient.Evaluate(i / (m_gradientTexture.width - 1.0f)));
+      m_gradientTexture.Apply();
+      m_material.SetTexture("_GradientTex", m_gradientTexture);
     }
   }
 }
