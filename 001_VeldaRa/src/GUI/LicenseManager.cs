@@ -35,7 +35,7 @@ namespace VeldaRa.GUI
 
         /// <summary>
         /// Cached form of the backend status, set in UpdateLicenseUI: INSTALLED for any status
-        /// other than NotInstalled.
+        /// other than NOT_ACTIVATED.
         /// </summary>
         private enum LicenseState
         {
@@ -244,7 +244,7 @@ namespace VeldaRa.GUI
         #region Buttons action
 
         /// <summary>
-        /// The same button uninstalls when the backend reports any status other than NotInstalled,
+        /// The same button uninstalls when the backend reports any status other than NOT_ACTIVATED,
         /// and otherwise opens the install step.
         /// </summary>
         private void InstallButtonClicked()
@@ -475,8 +475,8 @@ namespace VeldaRa.GUI
 
             var licenceValidityString = GetLicenseValidity();
             m_interactLicenseValidity.text = licenceValidityString;
-            // Green is used only when the status is exactly Installed, while the state above
-            // counts every status except NotInstalled as installed. A status that is neither would
+            // Green is used only when the status is exactly VALID, while the state above
+            // counts every status except NOT_ACTIVATED as installed. A status that is neither would
             // be marked installed yet coloured red.
             m_interactLicenseValidity.style.color = licenseStatus == RuntimeLicenseManager.XrSuiteLicenseStatus.VALID ? greenColor : red;
             if (m_interactLicenseState == LicenseState.INSTALLED)
