@@ -97,7 +97,12 @@ namespace Dalnedex.Tests
             Assert.False(Licence.check_licence());
             Assert.False(string.IsNullOrEmpty(Marshal.PtrToStringAnsi(Licence.get_error_msg())));
 
-            Assert.False(LicenseManager.ActivateInteractProductKey("AAAA-BBBB-CCCC-DDDD", true, out string l_reason));
+            Assert.False(LicenseManager.CheckInteractLicense(out string l_reason));
+            Assert.Contains("refuse", l_reason);
+            Assert.Equal(LicenseManager.XrSuiteLicenseStatus.NOT_ACTIVATED, LicenseManager.IsInteractLicenseInstalled());
+            Assert.False(LicenseManager.ContainsToken("XRPointcloud"));
+
+            Assert.False(LicenseManager.ActivateInteractProductKey("AAAA-BBBB-CCCC-DDDD", true, out l_reason));
             Assert.NotEmpty(l_reason);
             Assert.False(LicenseManager.InteractActivateFromFile("Data/licence.xml", out l_reason));
             Assert.False(LicenseManager.InteractActivationRequestToFile("Data/request.xml", out l_reason));
