@@ -62,9 +62,6 @@ namespace Dalnedex.Tests
                     .Zip(p_go.GetComponent<MeshFilter>().sharedMesh.colors32, (p_vertex, p_colour) => new { p_vertex, p_colour }))
                 .ToLookup(p => p.p_vertex.z + p_tree.origin.z, p => p.p_colour);
 
-        private static Color32 ColourNear(List<KeyValuePair<Vector3, Color32>> p_shown, Vector3 p_point) =>
-            p_shown.OrderBy(p => (p.Key - p_point).magnitude).First().Value;
-
         [Fact]
         public void LicenseManagerShowsEveryRefusal()
         {

@@ -14,9 +14,6 @@ namespace Dalnedex.Tests
 {
     public class RuntimeStreamingTests : HostedTest
     {
-        private static Color32 ColourNear(List<KeyValuePair<Vector3, Color32>> p_shown, Vector3 p_point) =>
-            p_shown.OrderBy(p => (p.Key - p_point).magnitude).First().Value;
-
         [Fact]
         public void StreamerShowsEveryPointInFrontOfTheRenderingCamera()
         {

@@ -167,6 +167,12 @@ namespace Dalnedex.Tests
                 p_camera.Render();
         }
 
+        /// <summary>
+        /// Colour of the shown point nearest to p_point.
+        /// </summary>
+        protected static Color32 ColourNear(List<KeyValuePair<Vector3, Color32>> p_shown, Vector3 p_point) =>
+            p_shown.OrderBy(p => (p.Key - p_point).magnitude).First().Value;
+
         protected static Camera CameraAt(Vector3 p_position)
         {
             var l_camera = new GameObject("camera").AddComponent<Camera>();
