@@ -156,6 +156,8 @@ namespace Dalnedex.Tests
                 string l_name = Path.GetFileNameWithoutExtension(l_db);
                 Assert.Equal(l_db, Cloud(l_name).FilePath);
                 Assert.Equal(27ul, Cloud(l_name).pointCount);
+                RenderFrames(CameraAt(new Vector3(1, 1, -10)));
+                Assert.Equal(27, Shown(Cloud(l_name)).Count);
                 Assert.Equal(l_db, AssetDatabase.LoadAssetAtPath<GameObject>("Assets/" + l_name + ".prefab").GetComponent<PointCloudStreamer>().FilePath);
             }
             Assert.False(File.Exists(Db("imp_copy")));

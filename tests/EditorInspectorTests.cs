@@ -186,8 +186,8 @@ namespace Dalnedex.Tests
         [Fact]
         public void AppearanceInspectorUpdatesTheMaterialOfEverySelectedCloud()
         {
-            MakeDb("plain", Grid(3, 3, 3, 1.0f));
-            // Taller than wide, with normals.
+            // A slab, then one taller than wide, with normals.
+            MakeDb("plain", Grid(6, 2, 3, 1.0f));
             string l_csv = Path.Combine(Project, "Data", "normals.csv");
             File.WriteAllLines(l_csv, new[] { "x,y,z,r,g,b,nx,ny,nz" }.Concat(Grid(2, 4, 2, 1.0f).Select(p => $"{p.x},{p.y},{p.z},1,2,3,0,1,0")));
             IntPtr l_importer = Importer.CreateOctreeDB();
@@ -219,7 +219,7 @@ namespace Dalnedex.Tests
             Assert.Equal(new[] { 2f, 2f }, l_values("_Colors"));
             Assert.Equal(new[] { 4.5f, 4.5f }, l_values("_GradientSize"));
             Draw(l_editor, "Auto Gradient Size", null);
-            Assert.Equal(new[] { 2f, 3f }, l_values("_GradientSize"));
+            Assert.Equal(new[] { 1f, 3f }, l_values("_GradientSize"));
             Draw(l_editor, "Gradient Texture", new Gradient { colorKeys = new[] { new GradientColorKey(Color.black, 0), new GradientColorKey(Green, 1) } });
             var l_baked = (Texture2D)l_appearances[1].Material.GetTexture("_GradientTex");
             Assert.Equal(new[] { Color.black, Green }, new[] { l_baked.GetPixel(0, 0), l_baked.GetPixel(255, 0) });

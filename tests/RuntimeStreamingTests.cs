@@ -103,7 +103,8 @@ namespace Dalnedex.Tests
 
             var l_missing = new GameObject("missing").AddComponent<PointCloudStreamer>();
             l_missing.StreamingAssetsFilePath = "nowhere.db";
-            Assert.False(l_missing.Reload());
+            string l_printed = Run("", () => Assert.False(l_missing.Reload()));
+            Assert.Contains("[Warning] Point cloud file '" + Path.Combine(Application.streamingAssetsPath, "nowhere.db") + "' not found.", l_printed);
             Assert.Null(l_missing.FilePath);
 
             string l_pts = WritePts("foreign.pts", Grid(2, 2, 2, 1.0f));
@@ -140,7 +141,7 @@ namespace Dalnedex.Tests
         }
 
         [Fact]
-        public void PointCloudFilterBuildsItsMeshInCore()
+        public void PointCloudFilterBuildsItsMeshInCoreAndBoxCropsIt()
         {
             string l_pts = WritePts("filter.pts", Grid(4, 3, 2, 0.5f));
             var l_filter = new GameObject("filter").AddComponent<PointCloudFilter>();
@@ -153,6 +154,12 @@ namespace Dalnedex.Tests
             Assert.Equal(new Vector3(0, 0, 0), l_filter.bounds().min);
             Assert.Equal(new Vector3(1.5f, 1f, 0.5f), l_filter.bounds().max);
             Assert.Same(l_filter.GetComponent<PointCloudSimpleAppearance>().Material, l_filter.GetComponent<MeshRenderer>().sharedMaterial);
+
+            // x < 0.6: the first two of four layers, into a new filter.
+            var l_crop = l_filter.gameObject.AddComponent<OctopclBoxCrop>();
+            l_crop.box.origin = new Vector3(-1, -1, -1);
+            l_crop.box.top = new Vector3(0.6f, 10, 10);
+            Assert.Equal(12, l_crop.Export("filter_crop").GetComponent<MeshFilter>().sharedMesh.vertexCount);
         }
 
         [Fact]

@@ -320,6 +320,9 @@ namespace VeldaRa.Core
                 var streamer = go.AddComponent<PointCloudStreamer>();
                 //Conversion from .db to .dalnedex
                 streamer.StreamingAssetsFilePath = p_filepath.Replace(Application.streamingAssetsPath + "/", "");
+                var l_budgets = new PointCloudSettings();
+                streamer.PointBudget = l_budgets.m_pointBudget;
+                streamer.pointBudgetMem = l_budgets.m_pointBudgetMem;
                 streamer.Reload();
                 if (streamer.LoadFile())
                 {

@@ -84,6 +84,7 @@ namespace Dalnedex.Runtime.Core {
 
             var appearance = GetComponent<PointCloudAppearance>();
             var destAppearance = go.GetComponent<PointCloudAppearance>();
+            if (appearance == null || destAppearance == null) return go;
             destAppearance._splat_size = appearance._splat_size;
             destAppearance._gradientTx = appearance._gradientTx;
             destAppearance._gradientSize = appearance._gradientSize;

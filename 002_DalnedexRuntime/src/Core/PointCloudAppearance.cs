@@ -82,14 +82,25 @@ namespace Dalnedex.Runtime.Core
     protected override string ShaderName() => "Dalnedex/PointCloud";
 
     /// <summary>
-    /// Sets the gradient size to the height of the cloud's octree, so the gradient spans it once.
+    /// Sets the gradient size to the height of the cloud's points, so the gradient spans it once.
     /// </summary>
     public void GradientAutoSize()
     {
       var l_tree = GetComponent<OctopclAbstractTree>();
       if (l_tree == null) return;
 
-      m_gradientSize = l_tree.top.y - l_tree.origin.y;
+      float l_ox = 0, l_oy = 0, l_oz = 0, l_tx = 0, l_ty = 0, l_tz = 0;
+      if (l_tree is PointCloudStreamer)
+      {
+        OctreeServer.pc_origin(l_tree.Manager, ref l_ox, ref l_oy, ref l_oz);
+        OctreeServer.pc_top(l_tree.Manager, ref l_tx, ref l_ty, ref l_tz);
+      }
+      else
+      {
+        Octree.pc_origin(l_tree.Manager, ref l_ox, ref l_oy, ref l_oz);
+        Octree.pc_top(l_tree.Manager, ref l_tx, ref l_ty, ref l_tz);
+      }
+      m_gradientSize = l_ty - l_oy;
       UpdateMaterial();
     }
 

@@ -129,14 +129,14 @@ namespace Dalnedex.Runtime.Core
         return false;
       else if (!File.Exists(FilePath))
       {
+        Debug.LogWarning(
+          "Point cloud file '" + FilePath + "' not found. " +
+          "Please retarget gameObject " + name + ".");
         // When a project is moved between 2 different machines it can lead to the 
         // point cloud file being recognized as invalid if the machines have different local path
         // Thus we clear the associated AbsoluteFilePath
         AbsoluteFilePath = null;
         pointCount = 0;
-        Debug.LogWarning(
-          "Point cloud file '" + FilePath + "' not found. " +
-          "Please retarget gameObject " + name + ".");
         return false;
       }
 
