@@ -127,7 +127,7 @@ namespace Dalnedex.Tests
         }
 
         [Fact]
-        public void DeclinedConfirmationsConvertNothingAndADbIsTakenAsItIs()
+        public void DeclinedConfirmationsAndFailedConversionsCreateNothingAndADbIsTakenAsItIs()
         {
             string l_pts = WritePts("imp_site.pts", Grid(3, 3, 3, 1f));
             string l_printed = Run("cancel\n", () => Assert.Equal(LoadingError.ABORT_BY_USER, PointCloudLoader.ImportPcl(l_pts)));
@@ -135,6 +135,13 @@ namespace Dalnedex.Tests
             Assert.DoesNotContain("[Progress]", l_printed);
             Assert.False(File.Exists(Db("imp_site")));
             Assert.Null(Cloud("imp_site"));
+
+            // A file the converter cannot read: no cloud, no prefab.
+            string l_unreadable = Path.Combine(Project, "Data", "imp_text.pts");
+            File.WriteAllText(l_unreadable, "not a point cloud\n");
+            Run("ok\n", () => Assert.Equal(LoadingError.UNDEFINED, PointCloudLoader.ImportPcl(l_unreadable)));
+            Assert.Null(Cloud("imp_text"));
+            Assert.False(File.Exists("Assets/imp_text.prefab"));
 
             UnityEngine.Object.DestroyImmediate(Imported("imp_site", 3, 3, 3).gameObject);
             byte[] l_before = File.ReadAllBytes(Db("imp_site"));

@@ -325,6 +325,12 @@ namespace Dalnedex.Tests
             l_away.transform.localRotation = Backwards;
             l_away.Render();
             Assert.Contains(l_tree.pc_gos, p_go => p_go.GetComponent<MeshRenderer>().enabled);
+
+            // Its file gone, the inspector offers the re-import (refused: no licence) instead of the path.
+            File.Delete(Path.Combine(Project, "Data", "itree.pts"));
+            l_drawn = Draw(l_editor, "Re import .db file", null);
+            Assert.False(HostInput.Click("Re import .db file"));
+            Assert.DoesNotContain(l_drawn, p_line => p_line.StartsWith("File Path"));
         }
 
         [Fact]
@@ -355,6 +361,10 @@ namespace Dalnedex.Tests
             Assert.Equal("Assets/inside.pts", l_filter.FilePath);
             Assert.Equal(8, l_filter.GetComponent<MeshFilter>().sharedMesh.vertexCount);
             File.Delete(l_inside);
+
+            // A path typed in the inspector is kept.
+            Draw(l_editor, "File Path", l_outside);
+            Assert.Equal(l_outside, l_filter.FilePath);
         }
 
         [Fact]

@@ -15,6 +15,7 @@ using UnityEditor.UIElements;
 using UnityEngine;
 using UnityEngine.UIElements;
 using VeldaRa.Core.Tools;
+using VeldaRa.Core.Tools.Box;
 using VeldaRa.GUI;
 using Xunit;
 
@@ -401,10 +402,54 @@ namespace Dalnedex.Tests
                 EditorApplication.Step();
                 Assert.False(l_collider.intersects);
                 Assert.Equal((Color32)Grey, (Color32)l_material.color);
+
+                // Disabled and enabled again, the tint still follows the collider.
+                l_tint.enabled = false;
+                l_tint.enabled = true;
+                l_wall.transform.position = new Vector3(1, 0, 0);
+                EditorApplication.Step();
+                Assert.Equal(new Color32(255, 0, 0, 255), (Color32)l_material.color);
             }
             finally
             {
                 EditorApplication.ExitPlaymode();
+            }
+        }
+
+        [Fact]
+        public void BoxSelectionsFollowTheirCloudAndRemoveFromInCoreClouds()
+        {
+            // A box enabled again after its cloud moved is at once where Position says.
+            MakeDb("follow", Grid(2, 2, 2, 1.0f));
+            PointCloudStreamer l_cloud = LoadStreamer("follow");
+            var l_edition = new BoxEdition(l_cloud);
+            l_edition.Clear();
+            l_cloud.transform.position += new Vector3(0, 3, 0);
+            l_edition.Enable();
+            Matrix4x4 l_world = l_cloud.GetComponent<PointCloudAppearance>().Material.GetMatrix("_BoxWorld");
+            Assert.Equal(l_edition.Position, TransformUtils.translation(l_world), new Vector3Near());
+
+            // The layers x = 0 and x = 1 of a 4x2x2 grid leave an in-core filter and an octree tree.
+            string l_pts = WritePts("incore.pts", Grid(4, 2, 2, 1.0f));
+            var l_filter = new GameObject("filter").AddComponent<PointCloudFilter>();
+            l_filter.AbsoluteFilePath = l_pts;
+            Assert.True(l_filter.Initialize() && l_filter.LoadFile());
+            l_filter.ImportPointCloud();
+            var l_tree = new GameObject("tree").AddComponent<OctopclTree>();
+            l_tree.AbsoluteFilePath = l_pts;
+            l_tree.invert_YZ = false;
+            Assert.True(l_tree.Initialize() && l_tree.LoadFile());
+            l_tree.ImportOctree();
+            foreach (OctopclAbstractTree l_pcl in new OctopclAbstractTree[] { l_filter, l_tree })
+            {
+                var l_remove = new BoxRemove(l_pcl);
+                l_remove.BoxSelection.Box.Origin = -Vector3.one * 0.5f;
+                l_remove.BoxSelection.Box.Top = Vector3.one * 0.5f;
+                Matrix4x4 l_box = Matrix4x4.identity;
+                l_box.SetTRS(new Vector3(0.5f, 0.5f, 0.5f), Quaternion.identity, new Vector3(1.8f, 4, 4));
+                l_remove.BoxSelection.Box.PosWorld = l_box;
+                l_remove.Remove();
+                Assert.Equal(8ul, l_pcl.pointCount);
             }
         }
 

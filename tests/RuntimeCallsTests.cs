@@ -156,6 +156,14 @@ namespace Dalnedex.Tests
         }
     }
 
+    /// <summary>
+    /// Found before the runtime's own camera reference, and not creatable: the factory passes over it.
+    /// </summary>
+    public abstract class AbstractCameraReference : ICameraReference
+    {
+        public abstract Camera Current { get; }
+    }
+
     [ExecuteInEditMode]
     public class CameraProbe : MonoBehaviour
     {

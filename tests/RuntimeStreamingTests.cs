@@ -52,6 +52,12 @@ namespace Dalnedex.Tests
             RenderFrames(l_camera);
             int l_count = Shown(l_streamer).Count;
             Assert.InRange(l_count, 1, 300);
+
+            // A reload frees the meshes of the pooled objects with them.
+            List<Mesh> l_meshes = GameObject.s_scene.Where(p_go => p_go.transform.parent == l_streamer.transform)
+                .Select(p_go => p_go.GetComponent<MeshFilter>().sharedMesh).ToList();
+            Assert.True(l_streamer.Reload());
+            Assert.All(l_meshes, p_mesh => Assert.True(p_mesh == null));
         }
 
         [Fact]
@@ -202,6 +208,12 @@ namespace Dalnedex.Tests
             Assert.Equal(new[] { 0f, -1f, 0f, -2f }, new[] { l_plane.x, l_plane.y, l_plane.z, l_plane.w }.Select(p_value => (float)Math.Round(p_value, 4)));
 
             UnityEngine.Object.DestroyImmediate(l_go);
+            Assert.Equal(0, Shader.GetGlobalInt("_cuttingOn"));
+
+            // Disable takes the plane away and turns cutting off.
+            var l_section = new GameObject("section").AddComponent<PointCloudCrossSection>();
+            Run("", l_section.Disable);
+            HostLoop.Step();
             Assert.Equal(0, Shader.GetGlobalInt("_cuttingOn"));
         }
     }

@@ -1,6 +1,6 @@
 // Stand-in for octopclenc.exe, the octopcl converter that turns a point cloud file into a .db.
 // Arguments (as PointCloudLoader passes them): -l <log> [--normal] [-b] -i "<src>" -o "<dst.db>"
-// --temp "<dir>/" --verbose. A flag glued to the next option ("-b-i", "--normal-i") is split.
+// --temp "<dir>/" --verbose.
 // Prints a line containing "import" (and "Load") while reading, one containing "database" while
 // writing, and progress lines "[=====>    ]  42%"; exits 0 on success and 1 with a message on a
 // refused or unreadable input (2 on bad arguments). Coordinates are written as read (no YZ swap).
@@ -36,20 +36,7 @@ static void make_dirs(const fs::path& dir) {
 }
 
 int main(int argc, char** argv) {
-    std::vector<std::string> args;
-    for (int i = 1; i < argc; ++i) {
-        std::string a = argv[i];
-        for (bool split = true; split;) {
-            split = false;
-            for (const char* flag : {"--normal", "--verbose", "-b"}) {
-                std::string f = flag;
-                if (a.size() > f.size() && a.compare(0, f.size(), f) == 0 && a[f.size()] == '-') {
-                    args.push_back(f); a = a.substr(f.size()); split = true; break;
-                }
-            }
-        }
-        args.push_back(a);
-    }
+    std::vector<std::string> args(argv + 1, argv + argc);
     std::string log, in, out, temp;
     bool normals = false, bilateral = false, verbose = false;
     for (size_t i = 0; i < args.size(); ++i) {

@@ -245,6 +245,7 @@ API void octopcl_server_distance_crop(const char* path, void* src, void* sel, fl
 
 // ================================================================ Cloud2MeshTool
 API void* octopcl_cloud2mesh_create_manager() { return new C2M(); }
+API void octopcl_cloud2mesh_delete_manager(void* t) { delete static_cast<C2M*>(t); }
 API void octopcl_cloud2mesh_clear(void* t) { if (t) { static_cast<C2M*>(t)->tris.clear(); static_cast<C2M*>(t)->ready = false; } }
 API void octopcl_cloud2mesh_add_mesh(void* t, int nv, const float* v, const float* n, int nt, const int* idx,
                                      float px, float py, float pz, float qx, float qy, float qz, float qw,
@@ -300,6 +301,7 @@ API void octopcl_cloud2mesh_report(void* t, float* mn, float* mx, float* mean, f
 
 // ================================================================ Cloud2CloudTool
 API void* octopcl_cloud2cloud_create_manager() { return new C2C(); }
+API void octopcl_cloud2cloud_delete_manager(void* t) { delete static_cast<C2C*>(t); }
 API void octopcl_cloud2cloud_setOctreeServer(void* t, void* m, int slot) {
     if (t && slot >= 0 && slot < 2) static_cast<C2C*>(t)->slot[slot] = M(m);
 }

@@ -23,7 +23,7 @@ namespace VeldaRa.Core {
             m_supportedAvailableFields = GetSupportedAvailableFields(p_self);
             m_availableFieldIndex = AvailableFieldIndex(p_self.Field);
             m_supportedColormap = GetAvailableColorMaps(p_self);
-            m_availableFieldIndex = p_self.ColorMapIndex(p_self.colormap);
+            m_colormapIndex = p_self.ColorMapIndex(p_self.colormap);
         }
 
         private void OnEnable() {
@@ -73,7 +73,10 @@ namespace VeldaRa.Core {
             m_supportedAvailableFieldNames = GetSupportedAvailableFieldNames(p_self);
             m_supportedAvailableFields = GetSupportedAvailableFields(p_self);
             m_availableFieldIndex = EditorGUILayout.Popup("Field", m_availableFieldIndex, m_supportedAvailableFieldNames);
-            if (m_availableFieldIndex < 0 || m_availableFieldIndex > m_supportedAvailableFields.Length) return;
+            if (m_availableFieldIndex < 0 || m_availableFieldIndex > m_supportedAvailableFields.Length) {
+                serializedObject.ApplyModifiedProperties();
+                return;
+            }
             if (p_self.Field != m_supportedAvailableFields[m_availableFieldIndex]) {
                 p_self.Field = m_supportedAvailableFields[m_availableFieldIndex];
                 if (p_self.Field == Field.None) p_self.ShowOriginalColors();

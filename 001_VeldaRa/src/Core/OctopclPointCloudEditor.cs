@@ -46,6 +46,7 @@ namespace VeldaRa.Core {
                 ImportPointCloud();
             }
             DrawPropertiesExcluding(serializedObject, _dontIncludeMe);
+            serializedObject.ApplyModifiedProperties();
         }
     }
 }

@@ -49,7 +49,8 @@ namespace VeldaRa.Core
             r = ScriptableObject.CreateInstance<OctopclSettings>();
             MakeAllSettings.CreateGenericAsset(r, FNAME, PATH);
 
-            AssetDatabase.CreateAsset(r, PATH);
+            if (AssetDatabase.LoadAssetAtPath<OctopclSettings>(PATH) == null)
+                AssetDatabase.CreateAsset(r, PATH);
             AssetDatabase.SaveAssets();
             return r;
         }
@@ -273,9 +274,11 @@ namespace VeldaRa.Core
                 }
                 else
                 {
-                    File.Copy(unity_path + f + ".meta", src_path + f + ".meta", true);
                     if (File.Exists(unity_path + f + ".meta"))
+                    {
+                        File.Copy(unity_path + f + ".meta", src_path + f + ".meta", true);
                         File.Copy(unity_path + f, src_path + f, true);
+                    }
                     else
                         Debug.LogWarning("The meta file " + f + ".meta cannot be copied. Is it hidden ?");
                 }

@@ -31,7 +31,7 @@ namespace VeldaRa.Core
 
             serializedObject.Update();
 
-            if (!String.IsNullOrEmpty(m_filePathProperty.stringValue))
+            if (!String.IsNullOrEmpty(m_filePathProperty.stringValue) && System.IO.File.Exists(loader.FilePath))
             {
                 EditorGUILayout.BeginHorizontal();
                 var uri = new Uri(m_filePathProperty.stringValue);

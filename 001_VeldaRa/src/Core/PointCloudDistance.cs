@@ -3,7 +3,8 @@
  * native manager handles, then turns on distance coloring and returns min, max, mean and variance.
  * Each full ComputeDistance creates a manager, registers the inputs with the Set helpers,
  * initialises the manager with a grid size, and runs the distance pass with the clouds' world
- * position and rotation. It then reads the statistics into a Report. The cloud must already hold a
+ * position and rotation. It then reads the statistics into a Report and deletes the manager, as it
+ * does before each exception it throws once the manager exists. The cloud must already hold a
  * nonzero Manager handle and a PointCloudFields component, or an exception is thrown. The short
  * overloads forward to the full ones and discard the report.
  */
@@ -158,6 +159,7 @@ namespace VeldaRa.Core
 
             if (p_meshGo == null || p_pcl == null)
             {
+                Cloud2MeshTool.delete_manager(l_manager);
                 throw new System.NullReferenceException("ComputeDistance(). Mesh or point cloud can't be null.");
             }
 
@@ -185,6 +187,7 @@ namespace VeldaRa.Core
             var l_fields = l_pcl.gameObject.GetComponent<PointCloudFields>();
             if (!(l_fields != null))
             {
+                Cloud2MeshTool.delete_manager(l_manager);
                 throw new System.NullReferenceException("ComputeDistance(). Make sure PointCloudFields is attached to your point cloud before computing.");
             }
 
@@ -193,6 +196,7 @@ namespace VeldaRa.Core
             // Create report
             p_report = new Report();
             p_report.CreateMeshReport(l_manager);
+            Cloud2MeshTool.delete_manager(l_manager);
 
 
             // Coloring spans 0 to the reported maximum, and the cloud is selected afterwards so
@@ -256,6 +260,7 @@ namespace VeldaRa.Core
             var l_fields = l_pcl2.GetComponent<PointCloudFields>();
             if (!(l_fields != null))
             {
+                Cloud2CloudTool.delete_manager(l_manager);
                 throw new System.NullReferenceException("ComputeDistance(). Make sure PointCloudFields is attached to your point cloud before computing.");
             }
 
@@ -264,6 +269,7 @@ namespace VeldaRa.Core
             // Create report
             p_report = new Report();
             p_report.CreateCloudReport(l_manager);
+            Cloud2CloudTool.delete_manager(l_manager);
 
             l_fields.Field = Field.Distance;
             l_fields.ShowDistanceColors();

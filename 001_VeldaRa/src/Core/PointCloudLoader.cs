@@ -100,7 +100,7 @@ namespace VeldaRa.Core
 
                 // Standard output is redirected, with no shell and no window, so the loop below
                 // can read the converter's progress line by line.
-                Process l_converterProcess = new Process
+                using Process l_converterProcess = new Process
                 {
                     StartInfo =
                     {
@@ -144,7 +144,13 @@ namespace VeldaRa.Core
                         Debug.Log(l_convertOutput);
                     EditorUtility.DisplayProgressBar("Loading Point Cloud", info, progress / 100f);
                 }
-                
+                // A converter that exits with an error fails the import: nothing is created.
+                l_converterProcess.WaitForExit();
+                if (l_converterProcess.ExitCode != 0)
+                {
+                    EditorUtility.ClearProgressBar();
+                    return LoadingError.UNDEFINED;
+                }
             }
             else 
             {
@@ -161,11 +167,17 @@ namespace VeldaRa.Core
                 }
             }
             
-            // The progress bar is cleared only after the prefab is saved, and the view then moves
-            // to the new cloud.
+            // The progress bar is cleared once the prefab is saved, or when loading or saving
+            // throws, and the view then moves to the new cloud.
             var l_go = new GameObject(Path.GetFileNameWithoutExtension(p_settings.m_filePath));
-            InitPointCloudGo(l_go, p_settings);
-            EditorUtility.ClearProgressBar();
+            try
+            {
+                InitPointCloudGo(l_go, p_settings);
+            }
+            finally
+            {
+                EditorUtility.ClearProgressBar();
+            }
             CenterView(l_go);
 
             return LoadingError.SUCCESS;
@@ -211,12 +223,12 @@ namespace VeldaRa.Core
                 // Uses the same converter options as the import minus the log option, with the
                 // optional flags placed first.
                 string l_args= (p_settings.m_bilateralFilter ? " -b" : "") + (p_settings.m_importNormals ? " --normal" : "") +
-                    "-i \"" + p_settings.m_filePath + "\" " +
+                    " -i \"" + p_settings.m_filePath + "\" " +
                     "-o \"" + Path.Combine(Application.dataPath, "StreamingAssets/" + Path.GetFileNameWithoutExtension(p_settings.m_filePath) + ".db")+ "\" " + 
                     "--temp " + l_strCmdText + " " +
                     "--verbose";
 
-                Process l_converterProcess = new Process
+                using Process l_converterProcess = new Process
                 {
                     StartInfo =
                     {
@@ -254,7 +266,13 @@ namespace VeldaRa.Core
                     }
                     EditorUtility.DisplayProgressBar("Loading Point Cloud", info, progress / 100f);
                 }
-                
+                // A converter that exits with an error fails the import: nothing is created.
+                l_converterProcess.WaitForExit();
+                if (l_converterProcess.ExitCode != 0)
+                {
+                    EditorUtility.ClearProgressBar();
+                    return LoadingError.UNDEFINED;
+                }
             }
             else if (!String.IsNullOrEmpty(p_settings.m_filePath))
                 File.Copy(p_settings.m_filePath, Path.Combine(Application.dataPath, "StreamingAssets/" + Path.GetFileNameWithoutExtension(p_settings.m_filePath) + ".db"), true);
@@ -262,7 +280,8 @@ namespace VeldaRa.Core
 
             // The same setup order as InitPointCloudGo is used: set the path and budgets, Reload,
             // LoadDB, then refresh the material.
-            var l_streamer = p_go.GetComponent<PointCloudStreamer>() ?? p_go.AddComponent<PointCloudStreamer>();
+            var l_streamer = p_go.GetComponent<PointCloudStreamer>();
+            if (l_streamer == null) l_streamer = p_go.AddComponent<PointCloudStreamer>();
             var l_appearance = p_go.GetComponent<PointCloudAppearance>();
             l_streamer.StreamingAssetsFilePath = Path.GetFileNameWithoutExtension(p_settings.m_filePath) + ".db";
             l_streamer.PointBudget = p_settings.m_pointBudget;
@@ -468,7 +487,7 @@ namespace VeldaRa.Core
                 {
                     // Other formats are converted, and the object is reconfigured and saved as a
                     // prefab inside RetargetOutOfCorePointCloud.
-                    RetargetOutOfCorePointCloud(p_go, l_settings);
+                    return RetargetOutOfCorePointCloud(p_go, l_settings);
                 }
                 return LoadingError.SUCCESS;
             }

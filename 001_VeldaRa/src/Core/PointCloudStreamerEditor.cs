@@ -1,7 +1,8 @@
 /*
  * Draws the inspector for one or more PointCloudStreamer components and adds a hierarchy menu
  * command. OnEnable sets the icon, caches the serialized properties by field name, and hooks a
- * hierarchy callback that blocks copy, paste and duplicate of point-cloud objects. On each
+ * hierarchy callback that blocks copy, paste and duplicate of point-cloud objects; OnDisable
+ * unhooks it. On each
  * repaint, OnInspectorGUI reads those cached properties. It shows the stored path, or a re-import
  * button when none is stored, then the point count, the budget slider that also rewrites the
  * minimum projected size, and the camera override. All edits go through serializedObject between
@@ -35,6 +36,7 @@ namespace VeldaRa.Core
         SerializedProperty m_minProjectedSizeProperty;
         SerializedProperty m_forceCameraProperty;
         SerializedProperty m_cameraProperty;
+        EditorApplication.HierarchyWindowItemCallback m_blockDuplicate;
         
         public void OnEnable()
         {
@@ -51,7 +53,7 @@ namespace VeldaRa.Core
             m_cameraProperty = serializedObject.FindProperty("m_camera");
             
             // Prevent a bug to have two PointCloudStreamer running on the same file on Duplicate 
-            EditorApplication.hierarchyWindowItemOnGUI += (p_id, p_rect) =>
+            m_blockDuplicate = (p_id, p_rect) =>
             {
                 Event l_current = Event.current;
                 if ((l_current.type == EventType.ValidateCommand && l_current.commandName == "Duplicate") ||
@@ -63,6 +65,12 @@ namespace VeldaRa.Core
                         Menu.DalnedexMenu.FileInUseError();
                     }
             };
+            EditorApplication.hierarchyWindowItemOnGUI += m_blockDuplicate;
+        }
+
+        public void OnDisable()
+        {
+            EditorApplication.hierarchyWindowItemOnGUI -= m_blockDuplicate;
         }
         
         public override void OnInspectorGUI()

@@ -84,13 +84,17 @@ namespace VeldaRa.GUI
                     m_tooltip.text = "Compare the distance between a point cloud\n and a 3D geometry.";
                     m_scndObject.objectType = typeof(GameObject);
                 }
+                // An object chosen for the other mode no longer fits: the field is emptied.
+                m_scndObject.value = null;
             });
 
             m_gridSizeField.RegisterValueChangedCallback(p_evt =>
             {
-                // Only a value of zero or more is written back to the field.
+                // A negative value is replaced by the previous one.
                 if (p_evt.newValue >= 0f)
                     m_gridSizeField.value = p_evt.newValue;
+                else
+                    m_gridSizeField.value = p_evt.previousValue;
             });
 
             m_scndObject.RegisterValueChangedCallback(p_evt =>
@@ -173,14 +177,14 @@ namespace VeldaRa.GUI
                 {
                     // Try to select a point cloud for the First and a point cloud for the second
                     m_pointcloud.value = Selection.gameObjects.FirstOrDefault(p_go => p_go.GetComponent<OctopclAbstractTree>() != null);
-                    // Candidates are told apart by name, so a second point cloud with the same
-                    // name as the first is skipped.
-                    m_scndObject.value = Selection.gameObjects.FirstOrDefault(p_go => (m_pointcloud.value == null || p_go.name != m_pointcloud.value.name)
+                    // The second is any other selected object that holds a point cloud.
+                    m_scndObject.value = Selection.gameObjects.FirstOrDefault(p_go => (m_pointcloud.value == null || p_go.GetComponent<OctopclAbstractTree>() != m_pointcloud.value)
                                                                                         && p_go.GetComponent<OctopclAbstractTree>() != null);
 
                     if (m_scndObject.value == null) // That mean we don't find a point layer for the second
                     {
                         m_compareType.value = CompareType.MODEL;
+                        m_tooltip.text = "Compare the distance between a point cloud\n and a 3D geometry.";
                         m_scndObject.objectType = typeof(GameObject);
                         // Every GameObject has a Transform, so this picks the first selected
                         // object without an OctopclAbstractTree.

@@ -28,9 +28,10 @@ namespace Dalnedex.Runtime.Core
 
             foreach (var assembly in assemblies)
             {
-                // The interface is matched by its full type name. When several types match,
+                // The interface is matched by its full type name, and only types that can be
+                // created (not interfaces or abstract classes) count. When several types match,
                 // assembly and type order decide which one is used.
-                foundTypes.AddRange(assembly.GetTypes().Where(p_type => p_type.FullName != null).Where(p_type
+                foundTypes.AddRange(assembly.GetTypes().Where(p_type => p_type.FullName != null && !p_type.IsAbstract).Where(p_type
                     => p_type.GetInterface(typeof(ICameraReference).ToString()) != null));
             }
 

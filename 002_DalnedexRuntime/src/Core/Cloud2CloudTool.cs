@@ -14,6 +14,8 @@ namespace Dalnedex.Runtime.Core
     {
         [DllImport("octopcl", EntryPoint = "octopcl_cloud2cloud_create_manager")]
         public static extern IntPtr create_manager();
+        [DllImport("octopcl", EntryPoint = "octopcl_cloud2cloud_delete_manager")]
+        public static extern void delete_manager(IntPtr tool);
         [DllImport("octopcl", EntryPoint = "octopcl_cloud2cloud_setOctreeServer")]
         public static extern void setOctreeServer(IntPtr tool, IntPtr manager, int slot);
         [DllImport("octopcl", EntryPoint = "octopcl_cloud2cloud_init")]

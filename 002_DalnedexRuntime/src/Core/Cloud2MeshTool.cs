@@ -13,6 +13,8 @@ namespace Dalnedex.Runtime.Core
     {
         [DllImport("octopcl", EntryPoint = "octopcl_cloud2mesh_create_manager")]
         public static extern IntPtr create_manager();
+        [DllImport("octopcl", EntryPoint = "octopcl_cloud2mesh_delete_manager")]
+        public static extern void delete_manager(IntPtr tool);
         [DllImport("octopcl", EntryPoint = "octopcl_cloud2mesh_clear")]
         public static extern void clear(IntPtr tool);
         /// <summary>

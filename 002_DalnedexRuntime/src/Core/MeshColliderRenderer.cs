@@ -1,7 +1,7 @@
 /*
  * Tints this object's material with color while the linked PointCloudMeshCollider reports an
- * intersection, and restores the original colour when it ends. It subscribes in Start and
- * unsubscribes in OnDisable.
+ * intersection, and restores the original colour when it ends. It subscribes in OnEnable and
+ * unsubscribes in OnDisable; its own material instance is destroyed with it.
  */
 using UnityEngine;
 
@@ -14,10 +14,14 @@ namespace Dalnedex.Runtime.Core
         private Color32 cachedColor;
         private Material cachedMaterial;
 
-        void Start () 
+        void OnEnable()
         {
             meshCollider.IntersectTriggerOn += new PointCloudMeshCollider.IntersectTriggerOnEvent(TriggerOn);
             meshCollider.IntersectTriggerOff += new PointCloudMeshCollider.IntersectTriggerOffEvent(TriggerOff);
+        }
+
+        void Start () 
+        {
             // Renderer.material gives this renderer its own material instance, so shared materials
             // stay untinted. The colour read here is what TriggerOff restores.
             cachedMaterial = GetComponent<Renderer>().material;
@@ -30,6 +34,11 @@ namespace Dalnedex.Runtime.Core
             // target compare equal.
             meshCollider.IntersectTriggerOn -= new PointCloudMeshCollider.IntersectTriggerOnEvent(TriggerOn);
             meshCollider.IntersectTriggerOff -= new PointCloudMeshCollider.IntersectTriggerOffEvent(TriggerOff);
+        }
+
+        void OnDestroy()
+        {
+            Destroy(cachedMaterial);
         }
 
         void TriggerOn()

@@ -106,7 +106,9 @@ namespace Dalnedex.Runtime.Core {
 
         public void Dispose() {
             foreach (var obj in pooledObjects) {
-                if (obj != null) GameObject.DestroyImmediate(obj.go);
+                if (obj == null) continue;
+                GameObject.DestroyImmediate(obj.go.GetComponent<MeshFilter>().sharedMesh);
+                GameObject.DestroyImmediate(obj.go);
             }
             pooledObjects.Clear();
         }

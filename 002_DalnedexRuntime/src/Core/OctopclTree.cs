@@ -64,6 +64,7 @@ namespace Dalnedex.Runtime.Core
                 {
                     if (go != null)
                     {
+                        UnityEngine.Object.DestroyImmediate(go.GetComponent<MeshFilter>().sharedMesh);
                         UnityEngine.Object.DestroyImmediate(go);
                     }
                 }
@@ -162,13 +163,13 @@ namespace Dalnedex.Runtime.Core
         public bool HasDistanceField()
         {
             var m = manager;
-            if (m == null) return false;
+            if (m == IntPtr.Zero) return false;
             return Octree.has_distance_field(manager);
         }
         public bool HasAmbientField()
         {
             var m = manager;
-            if (m == null) return false;
+            if (m == IntPtr.Zero) return false;
             return Octree.has_ambient_field(manager);
         }
         public bool LoadFileAndApplyTransform(double x, double y, double z, double qx, double qy, double qz, double qw)
@@ -645,6 +646,7 @@ namespace Dalnedex.Runtime.Core
         {
             if (octree_buffer == null) return;
             if (octree_computebuffer == null) return;
+            if (material == null) return;
             if (material.HasProperty("_Extend"))
             {
                 Array.Clear(octree_buffer, 0, octree_buffer.Length);

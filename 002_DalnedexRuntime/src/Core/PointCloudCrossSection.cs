@@ -54,6 +54,7 @@ namespace Dalnedex.Runtime.Core
 		public void Disable()
 		{
 			Destroy(m_plane);
+			enabled = false;
 		}
 
 		void OnDestroy()

@@ -16,7 +16,7 @@ namespace VeldaRa.Core.Tools
         public static void Crop(GameObject p_pcl)
         {
             // The native selection handle is created first and is freed by
-            // delete_distance_selection at the end.
+            // delete_distance_selection at the end, or before the exception below.
             IntPtr l_selection = DistanceSelection.create_distance_selection();
 
             var l_pclFields = p_pcl.GetComponent<PointCloudFields>();
@@ -25,6 +25,7 @@ namespace VeldaRa.Core.Tools
             // object is created.
             if (!l_pclFields.GetFieldAvailable(Field.Distance))
             {
+                DistanceSelection.delete_distance_selection(l_selection);
                 throw new NullReferenceException("PointCloudDistanceCrop.Crop(). OctopclField Distance isn't available, consider compute distance first.");
             }
             

@@ -459,6 +459,9 @@ namespace VeldaRa.Core.Tools
                 if (s_hasRemoved) CleanDatabase();
                 s_hasRemoved = false;
                 Desactivate();
+                GUILayout.EndHorizontal();
+                GUILayout.EndArea();
+                Handles.EndGUI();
                 return;
             }
 

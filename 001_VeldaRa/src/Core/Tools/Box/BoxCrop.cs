@@ -95,7 +95,8 @@ namespace VeldaRa.Core.Tools.Box
             Dalnedex.Runtime.Core.BoxSelection.delete_box(box);
 
             PointCloudAppearance pointCloudAppearance = m_boxSelection.Appearance as PointCloudAppearance;
-			PointCloudAppearance appearance = gameObject.GetComponent<PointCloudAppearance>() ?? gameObject.AddComponent<PointCloudAppearance>();
+			PointCloudAppearance appearance = gameObject.GetComponent<PointCloudAppearance>();
+			if (appearance == null) appearance = gameObject.AddComponent<PointCloudAppearance>();
 			if (pointCloudAppearance != null && appearance != null)
 			{
 				appearance._splat_size = pointCloudAppearance._splat_size;

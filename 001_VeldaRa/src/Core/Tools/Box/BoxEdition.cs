@@ -413,13 +413,13 @@ namespace VeldaRa.Core.Tools.Box
         /// </summary>
         public void Enable()
         {
-            // With that offset and the cloud moved to (3,0,0), the box returns to (7,0,0); only
-            // m_position changes here, so the shader keeps the previous matrix until UpdateBox or
-            // a pose setter runs.
+            // With that offset and the cloud moved to (3,0,0), the box returns to (7,0,0), and
+            // both selections take the new matrix at once.
             m_position = m_gameObject.transform.position + m_offset;
 
             m_boxCrop.BoxSelection.Enable();
             m_boxRemove.BoxSelection.Enable();
+            UpdateBox();
         }
     
     }

@@ -2,8 +2,8 @@
  * Removes the points of a cloud that fall inside the selection box, and compacts the stored data
  * afterwards. The BoxSelection made in the constructor holds the box and drives its shader
  * preview. Remove converts the box's world matrix into the cloud's local space, builds a native
- * box handle from it, asks the cloud's manager to remove the points inside, then reloads the
- * cloud. Vacuum is a separate later call on the same manager.
+ * box handle from it, asks the cloud's manager to remove the points inside, then rebuilds or
+ * reloads the cloud. Vacuum is a separate later call on the same manager.
  */
 using JetBrains.Annotations;
 using Dalnedex.Runtime.Core;
@@ -88,8 +88,23 @@ namespace VeldaRa.Core.Tools.Box
                 m_boxSelection.Box.Top.y * scale.y, m_boxSelection.Box.Top.z * scale.z,
                 translation.x, translation.y, translation.z, rotation.x, rotation.y, rotation.z, rotation.w);
 
-            // Points are removed only for streamer clouds; other trees keep their data, but the
-            // handle is still deleted.
+            // Points are removed from an in-core filter or tree, or from a streamer's database,
+            // then the cloud is rebuilt from what is left.
+            if (this.m_boxSelection.Pcl is PointCloudFilter pointCloudFilter)
+            {
+                Dalnedex.Runtime.Core.BoxSelection.remove_points(pointCloudFilter.Manager, selection);
+                pointCloudFilter.ImportPointCloud();
+            }
+
+            if (this.m_boxSelection.Pcl is OctopclTree octopclTree)
+            {
+                octopclTree.ExportOctree();
+                octopclTree.ExportNodes();
+                Dalnedex.Runtime.Core.BoxSelection.octree_remove_points(octopclTree.Manager, selection);
+                octopclTree.Clear();
+                octopclTree.ImportOctree();
+            }
+
             if (this.m_boxSelection.Pcl is PointCloudStreamer pointCloudStreamer)
             {
                 Dalnedex.Runtime.Core.BoxSelection.server_remove_points(this.m_boxSelection.Pcl.Manager, selection);
