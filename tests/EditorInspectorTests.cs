@@ -41,20 +41,6 @@ namespace Dalnedex.Tests
         }
 
         /// <summary>
-        /// An in-core octree of the points, in their own coordinates.
-        /// </summary>
-        private static OctopclTree LoadTree(string p_name, List<TestPoint> p_points)
-        {
-            var l_tree = new GameObject(p_name).AddComponent<OctopclTree>();
-            l_tree.AbsoluteFilePath = WritePts(p_name + ".pts", p_points);
-            l_tree.invert_YZ = false;
-            Assert.True(l_tree.Initialize());
-            Assert.True(l_tree.LoadFile());
-            l_tree.ImportOctree();
-            return l_tree;
-        }
-
-        /// <summary>
         /// The colours of the tree's meshes, by the z of their points.
         /// </summary>
         private static ILookup<float, Color32> TreeColours(OctopclTree p_tree) =>

@@ -430,16 +430,11 @@ namespace Dalnedex.Tests
             Assert.Equal(l_edition.Position, TransformUtils.translation(l_world), new Vector3Near());
 
             // The layers x = 0 and x = 1 of a 4x2x2 grid leave an in-core filter and an octree tree.
-            string l_pts = WritePts("incore.pts", Grid(4, 2, 2, 1.0f));
+            OctopclTree l_tree = LoadTree("incore", Grid(4, 2, 2, 1.0f));
             var l_filter = new GameObject("filter").AddComponent<PointCloudFilter>();
-            l_filter.AbsoluteFilePath = l_pts;
+            l_filter.AbsoluteFilePath = l_tree.FilePath;
             Assert.True(l_filter.Initialize() && l_filter.LoadFile());
             l_filter.ImportPointCloud();
-            var l_tree = new GameObject("tree").AddComponent<OctopclTree>();
-            l_tree.AbsoluteFilePath = l_pts;
-            l_tree.invert_YZ = false;
-            Assert.True(l_tree.Initialize() && l_tree.LoadFile());
-            l_tree.ImportOctree();
             foreach (OctopclAbstractTree l_pcl in new OctopclAbstractTree[] { l_filter, l_tree })
             {
                 var l_remove = new BoxRemove(l_pcl);

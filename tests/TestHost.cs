@@ -126,6 +126,20 @@ namespace Dalnedex.Tests
         }
 
         /// <summary>
+        /// An in-core octree of the points, in their own coordinates.
+        /// </summary>
+        protected static OctopclTree LoadTree(string p_name, List<TestPoint> p_points)
+        {
+            var l_tree = new GameObject(p_name).AddComponent<OctopclTree>();
+            l_tree.AbsoluteFilePath = WritePts(p_name + ".pts", p_points);
+            l_tree.invert_YZ = false;
+            Assert.True(l_tree.Initialize());
+            Assert.True(l_tree.LoadFile());
+            l_tree.ImportOctree();
+            return l_tree;
+        }
+
+        /// <summary>
         /// A streamer on <name>.db, loaded and initialised, showing every point it is given.
         /// </summary>
         protected static PointCloudStreamer LoadStreamer(string p_name)
