@@ -11,8 +11,8 @@ namespace Dalnedex.Runtime.Core
 
     public static uint Budget {
       get {
-        const ulong MiB = 1000000;
-        return (uint) Mathf.Clamp((ulong)SystemInfo.graphicsMemorySize * MiB / 32, 0, uint.MaxValue);
+        const ulong MB = 1000000;
+        return (uint) Mathf.Clamp((ulong)SystemInfo.graphicsMemorySize * MB / 32, 0, uint.MaxValue);
       }
     }
   }

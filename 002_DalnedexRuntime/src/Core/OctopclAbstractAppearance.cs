@@ -68,7 +68,7 @@ namespace Dalnedex.Runtime.Core
         [HideInInspector]
         public bool locked { get { return _shader_locked; } }
 
-        private Appearance _shader_cache = Appearance.Point;
+        private Appearance _appearance_cache = Appearance.Point;
 
         /// <summary>
         /// Records the pre-Custom appearance only when the current one is not Custom, so a second
@@ -80,7 +80,7 @@ namespace Dalnedex.Runtime.Core
             m_material.shader = m_shader;
 
             if (appearance != Appearance.Custom)
-                _shader_cache = appearance;
+                _appearance_cache = appearance;
 
             _appearance = Appearance.Custom;
             _shader_locked = true;
@@ -95,7 +95,7 @@ namespace Dalnedex.Runtime.Core
         public void unsetCustomShader()
         {
             if (_appearance == Appearance.Custom)
-                _appearance = _shader_cache;
+                _appearance = _appearance_cache;
 
             _shader_locked = false;
             UpdateMaterial();

@@ -162,14 +162,12 @@ namespace Dalnedex.Runtime.Core
         }
         public bool HasDistanceField()
         {
-            var m = manager;
-            if (m == IntPtr.Zero) return false;
+            if (manager == IntPtr.Zero) return false;
             return Octree.has_distance_field(manager);
         }
         public bool HasAmbientField()
         {
-            var m = manager;
-            if (m == IntPtr.Zero) return false;
+            if (manager == IntPtr.Zero) return false;
             return Octree.has_ambient_field(manager);
         }
         public bool LoadFileAndApplyTransform(double x, double y, double z, double qx, double qy, double qz, double qw)
@@ -609,13 +607,13 @@ namespace Dalnedex.Runtime.Core
             ViewFrustum.set_camera_pixel_size(Manager, viewCamera.pixelHeight, viewCamera.pixelWidth);
 
             Quaternion q = Quaternion.Inverse(gameObject.transform.rotation) * viewCamera.gameObject.transform.rotation;
-            Vector3 t = gameObject.transform.InverseTransformPoint(viewCamera.gameObject.transform.position) - octree_origin;//it is save to reset the position here!
+            Vector3 t = gameObject.transform.InverseTransformPoint(viewCamera.gameObject.transform.position) - octree_origin;//it is safe to reset the position here!
 
             ViewFrustum.set_camera_position(Manager, t.x, t.y, t.z, q.x, q.y, q.z, q.w);
 
             if (pointCount != 0) pointBudget = Math.Min(pointBudget, (int)pointCount);
 
-            Octree.build_visiblity(Manager, pointBudget, minProjectedSize);
+            Octree.build_visibility(Manager, pointBudget, minProjectedSize);
 
 
             /** this needs to be activated for splatting */

@@ -67,7 +67,7 @@ namespace Dalnedex.Runtime.Core
         public static extern void import_node(IntPtr manager, ulong key, uint size, IntPtr points, IntPtr colors);
 
         [DllImport("octopcl", EntryPoint = "octopcl_octree_build_visiblity")]
-        public static extern void build_visiblity(IntPtr manager, int point_budget, float min_projected_size);
+        public static extern void build_visibility(IntPtr manager, int point_budget, float min_projected_size);
         [DllImport("octopcl", EntryPoint = "octopcl_octree_is_visible_node")]
         public static extern int is_visible_node(IntPtr manager, ulong key);
         [DllImport("octopcl", EntryPoint = "octopcl_octree_get_visible_hierarchy")]

@@ -65,7 +65,7 @@ namespace Dalnedex.Runtime.Core
         public static extern void get_aabb(IntPtr manager, ulong key, IntPtr dst);
 
         /// <summary>
-        /// Streaming: recycle marks nodes to drop, build_visiblity chooses the nodes to show, and
+        /// Streaming: recycle marks nodes to drop, build_visibility chooses the nodes to show, and
         /// the key lists are copied into pinned ulong arrays sized by the matching count.
         /// </summary>
         [DllImport("octopcl", EntryPoint = "octopcl_server_recycle")]
@@ -77,7 +77,7 @@ namespace Dalnedex.Runtime.Core
         [DllImport("octopcl", EntryPoint = "octopcl_server_set_downstream_chunk")]
         public static extern void set_downstream_chunk(IntPtr manager, int chunk);
         [DllImport("octopcl", EntryPoint = "octopcl_server_build_visiblity")]
-        public static extern void build_visiblity(IntPtr manager, int point_budget, float min_projected_size);
+        public static extern void build_visibility(IntPtr manager, int point_budget, float min_projected_size);
         [DllImport("octopcl", EntryPoint = "octopcl_server_get_nb_visible_nodes")]
         public static extern uint get_nb_visible_nodes(IntPtr manager);
         [DllImport("octopcl", EntryPoint = "octopcl_server_get_visible_node_keys")]

@@ -45,10 +45,9 @@ namespace Dalnedex.Runtime.Core
 			Vector3 normal = m_plane.transform.up;
 			// Holds the normal n and d = n·p, so points x on the plane satisfy n·x = d; a plane at
 			// height 2 facing up gives (0, 1, 0, 2).
-			var equation =  new Vector4(
+			return new Vector4(
 				normal.x, normal.y, normal.z,
 				Vector3.Dot(normal, m_plane.transform.position));
-			return equation;
 		}
 
 		public void Disable()

@@ -36,7 +36,7 @@ namespace Dalnedex.Runtime.Core
     private static readonly int Extend = Shader.PropertyToID("_Extend");
 
     /// <summary>
-    /// This is the number of points requested from build_visiblity each frame. Initialize lowers it
+    /// This is the number of points requested from build_visibility each frame. Initialize lowers it
     /// to at most pointCount and the hardware budget.
     /// </summary>
     [SerializeField] [FormerlySerializedAs("pointBudget")]
@@ -195,7 +195,7 @@ namespace Dalnedex.Runtime.Core
     {
       // Example: pointCount is 5,000,000, the hardware budget is 256,000,000 and m_pointBudget is
       // 10,000,000. The limit is 5,000,000 and so is the budget. The budget can only go down here.
-      ulong point_budget_limit = Math.Min(pointCount, (ulong)HardwareDependentPointBudget.Budget);
+      ulong point_budget_limit = Math.Min(pointCount, HardwareDependentPointBudget.Budget);
 
       m_pointBudget = Math.Min(m_pointBudget, point_budget_limit);
     }
@@ -360,7 +360,7 @@ namespace Dalnedex.Runtime.Core
         case Field.None:
           OctreeServer.get_pc_RGBA32(Manager, key, id, colors_handle.AddrOfPinnedObject()); break;
         case Field.Distance:
-          OctreeServer.get_pc_distanceRGBA32(Manager, key, id, 1, pcFields.MinDistance, pcFields.MaxDistance, colors_handle.AddrOfPinnedObject()); break;
+          OctreeServer.get_pc_distanceRGBA32(Manager, key, id, (int)COLORMAP.GRADIENT, pcFields.MinDistance, pcFields.MaxDistance, colors_handle.AddrOfPinnedObject()); break;
         case Field.Ambient: OctreeServer.get_pc_ambientRGBA32(Manager, key, id, colors_handle.AddrOfPinnedObject()); break;
         case Field.Scalar: OctreeServer.get_pc_scalarRGBA32(Manager, key, id, pcFields.MinScalar, pcFields.MaxScalar, colors_handle.AddrOfPinnedObject()); break;
       }
@@ -449,7 +449,7 @@ namespace Dalnedex.Runtime.Core
       // nothing is streamed without one.
       if (m_forceCamera)
       {
-        camera = m_forceCamera ? m_camera : viewCamera.Current;
+        camera = m_camera;
       }
       else if (viewCamera != null && viewCamera.Current != null)
       {
@@ -513,7 +513,7 @@ namespace Dalnedex.Runtime.Core
       }
 
       OctreeServer.set_downstream_chunk(Manager, downstreamChunk);
-      OctreeServer.build_visiblity(Manager, (int)PointBudget, minProjectedSize);
+      OctreeServer.build_visibility(Manager, (int)PointBudget, minProjectedSize);
       uint nb_visible_nodes = OctreeServer.get_nb_visible_nodes(Manager);
       ulong[] visible_node_keys = new ulong[nb_visible_nodes];
       GCHandle visibleNodeKeysHandle = GCHandle.Alloc(visible_node_keys, GCHandleType.Pinned);

@@ -30,12 +30,12 @@ namespace Dalnedex.Runtime.Core
             q.y *= Mathf.Sign(q.y * (m02 - m20));
             q.z *= Mathf.Sign(q.z * (m10 - m01));
 
-            var inv_norm = Mathf.Sqrt(q.w * q.w + q.x * q.x + q.y * q.y + q.z * q.z);
+            var norm = Mathf.Sqrt(q.w * q.w + q.x * q.x + q.y * q.y + q.z * q.z);
 
-            q.w /= inv_norm;
-            q.x /= inv_norm;
-            q.y /= inv_norm;
-            q.z /= inv_norm;
+            q.w /= norm;
+            q.x /= norm;
+            q.y /= norm;
+            q.z /= norm;
 
             return q;
         }
