@@ -294,7 +294,7 @@ namespace Dalnedex.Tests
             }
             finally
             {
-                PointCloudTools.Desactivate();
+                PointCloudTools.Deactivate();
                 HostInput.Clear();
             }
         }
@@ -352,7 +352,7 @@ namespace Dalnedex.Tests
             }
             finally
             {
-                PointCloudTools.Desactivate();
+                PointCloudTools.Deactivate();
                 HostInput.Clear();
             }
         }

@@ -34,7 +34,7 @@ namespace VeldaRa
         private static StyleSheet LoadStylesheet(System.Type p_type)
         {
             // Every component gets the same Components.uss from the style directory.
-            return AssetDatabase.LoadAssetAtPath<StyleSheet>(DalnedexTools.DalnedexSyle + "Components.uss");
+            return AssetDatabase.LoadAssetAtPath<StyleSheet>(DalnedexTools.DalnedexStyle + "Components.uss");
         }
     }
 }

@@ -27,7 +27,7 @@ namespace VeldaRa.Core {
         }
 
         private void OnEnable() {
-            EditorIconeManager.SetIcon(target, "Packages/com.dalralix.dalnedex/Editor/Menu/Resources/fields.png");
+            EditorIconManager.SetIcon(target, "Packages/com.dalralix.dalnedex/Editor/Menu/Resources/fields.png");
 
             if (SceneView.lastActiveSceneView != null) SceneView.lastActiveSceneView.Repaint();
         }

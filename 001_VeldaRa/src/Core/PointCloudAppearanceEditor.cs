@@ -42,14 +42,14 @@ namespace VeldaRa.Core
         {
             var target = this.target as PointCloudAppearance;
             var supportedAppearance = PointCloudAppearance.SupportedAppearances;
-            // Each supported value is cast to Appearance, turned into its enum name and made
+            // Each supported value is turned into its enum name and made
             // readable for the popup.
-            m_supportedAppearance = supportedAppearance.Select(p => ObjectNames.NicifyVariableName(System.Enum.GetName(typeof(Appearance), (Appearance) p))).ToArray();
+            m_supportedAppearance = supportedAppearance.Select(p => ObjectNames.NicifyVariableName(System.Enum.GetName(typeof(Appearance), p))).ToArray();
         }
 
         void OnEnable()
         {
-            EditorIconeManager.SetIcon(target, "Packages/com.dalralix.dalnedex/Editor/Menu/Resources/appearance.png");
+            EditorIconManager.SetIcon(target, "Packages/com.dalralix.dalnedex/Editor/Menu/Resources/appearance.png");
             // These strings must match the serialized field names on PointCloudAppearance; a
             // mismatch leaves the handle null, and the inspector fails when that handle is used.
             m_splatSizeProperty = serializedObject.FindProperty("m_splatSize");
@@ -96,7 +96,7 @@ namespace VeldaRa.Core
                 if (appearanceEnum == Appearance.Splat)
                 {
                     EditorGUI.indentLevel++;
-                    // SPLATTED edits a float size from 0 to 1, while SPLATTED_MIN_DEPTH edits a
+                    // Splat edits a float size from 0 to 1, while AdaptativeConeSplat edits a
                     // separate integer from 0 to 20 under the same label.
                     EditorGUILayout.Slider(m_splatSizeProperty, 0, 1.0f, "Splat Size");
                     EditorGUI.indentLevel--;

@@ -3,7 +3,7 @@
  * cloud, offering only fields the component both supports and reports as available. When enabled,
  * it builds the list of those fields and their names from the primary target and finds where the
  * current field sits in that list. Each GUI pass draws the default fields, then the field popup,
- * then a range and gradient editor for the distance and grayscale fields. A change calls the
+ * then a range and gradient editor for the distance and scalar fields. A change calls the
  * matching Show method on every selected component, and serialized edits are applied once at the
  * end, followed by a scene repaint.
  */
@@ -46,7 +46,7 @@ namespace VeldaRa.Core
         /// </summary>
         void OnEnable()
         {
-            EditorIconeManager.SetIcon(target, "Packages/com.dalralix.dalnedex/Editor/Menu/Resources/fields.png");
+            EditorIconManager.SetIcon(target, "Packages/com.dalralix.dalnedex/Editor/Menu/Resources/fields.png");
             
             var fields = (PointCloudFields) target;
             m_supportedAvailableFieldNames = GetSupportedAvailableFieldNames(fields);
@@ -75,7 +75,7 @@ namespace VeldaRa.Core
 
         Field[] GetSupportedAvailableFields(PointCloudFields p_self)
         {
-            // Keeps the order of m_supportedField and drops any field that IsFieldAvailable
+            // Keeps the order of m_supportedField and drops any field that GetFieldAvailable
             // rejects.
             return p_self.m_supportedField.Where(p_self.GetFieldAvailable).ToArray();
         }
@@ -130,7 +130,7 @@ namespace VeldaRa.Core
                 }
             }
 
-            // Checks the property just written above, so choosing DISTANCE shows its range editor
+            // Checks the property just written above, so choosing Distance shows its range editor
             // in the same pass.
             if (m_fieldProperty.intValue == (int) Field.Distance)
             {
@@ -144,7 +144,7 @@ namespace VeldaRa.Core
                         EditorGUILayout.PropertyField(m_minDistanceProperty, GUIContent.none);
                         EditorGUILayout.PropertyField(m_maxDistanceProperty, GUIContent.none);
                     }
-                    // DISTANCE and GRAYSCALE edit the same gradient property.
+                    // Distance and Scalar edit the same gradient property.
                     EditorGUILayout.PropertyField(m_gradientProperty, new GUIContent("Color Gradient"));
 
                     if (scope.changed)

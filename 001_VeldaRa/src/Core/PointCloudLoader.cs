@@ -134,9 +134,9 @@ namespace VeldaRa.Core
                     }
                     else
                     {  
-                        Match l_progresssMatch = Regex.Match(l_convertOutput, @"\]\s+(\d+)%");
-                        if (l_progresssMatch.Success)
-                            progress = Int32.Parse(l_progresssMatch.Groups[1].Value);
+                        Match l_progressMatch = Regex.Match(l_convertOutput, @"\]\s+(\d+)%");
+                        if (l_progressMatch.Success)
+                            progress = Int32.Parse(l_progressMatch.Groups[1].Value);
                     }
                     // Converter lines are echoed to the console only when the verbose preference
                     // is on.
@@ -260,9 +260,9 @@ namespace VeldaRa.Core
                     }
                     else
                     {  
-                        Match l_progresssMatch = Regex.Match(l_convertOutput, @"\]\s+(\d+)%");
-                        if (l_progresssMatch.Success)
-                            progress = Int32.Parse(l_progresssMatch.Groups[1].Value);
+                        Match l_progressMatch = Regex.Match(l_convertOutput, @"\]\s+(\d+)%");
+                        if (l_progressMatch.Success)
+                            progress = Int32.Parse(l_progressMatch.Groups[1].Value);
                     }
                     EditorUtility.DisplayProgressBar("Loading Point Cloud", info, progress / 100f);
                 }
@@ -436,7 +436,7 @@ namespace VeldaRa.Core
             }; 
             // Check is file is already used
             var l_pcls = UnityEngine.Object.FindObjectsOfType<PointCloudStreamer>();
-            string l_pcgExt = Path.GetExtension(l_filepath);
+            string l_pclExt = Path.GetExtension(l_filepath);
             // For a .db choice, this compares full paths with each streamer's file. For other
             // formats, it compares the database the conversion would produce under
             // Assets/StreamingAssets.
@@ -445,13 +445,13 @@ namespace VeldaRa.Core
                 if (!String.IsNullOrEmpty(l_pcl.FilePath))
                 {
                     // In case of out of core == .db
-                    if (l_pcgExt == ".db" &&
+                    if (l_pclExt == ".db" &&
                         Path.GetFullPath(l_filepath) == Path.GetFullPath(l_pcl.FilePath))
                     {
                         return LoadingError.FILE_IN_USE;
                     }
                     //in case of import .pts, .ply etc
-                    if (l_pcgExt != ".db")
+                    if (l_pclExt != ".db")
                     {
                         string l_db = Application.dataPath + "/StreamingAssets/" +
                                       Path.GetFileNameWithoutExtension(l_filepath) + ".db";

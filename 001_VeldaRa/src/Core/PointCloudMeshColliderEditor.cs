@@ -15,7 +15,7 @@ namespace VeldaRa.Core
 
         void OnEnable()
         {
-            EditorIconeManager.SetIcon(target, "Packages/com.dalralix.dalnedex/Editor/Menu/Resources/collider.png");
+            EditorIconManager.SetIcon(target, "Packages/com.dalralix.dalnedex/Editor/Menu/Resources/collider.png");
         }
 
         public override void OnInspectorGUI()

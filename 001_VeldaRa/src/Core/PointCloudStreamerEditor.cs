@@ -40,7 +40,7 @@ namespace VeldaRa.Core
         
         public void OnEnable()
         {
-            EditorIconeManager.SetIcon(target, "Packages/com.dalralix.dalnedex/Editor/Menu/Resources/streamer.png");
+            EditorIconManager.SetIcon(target, "Packages/com.dalralix.dalnedex/Editor/Menu/Resources/streamer.png");
 
             // Find all the serialized properties so we can access them later.
             m_filePathProperty = serializedObject.FindProperty("m_filePath");

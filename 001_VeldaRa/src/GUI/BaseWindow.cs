@@ -45,20 +45,20 @@ namespace VeldaRa.GUI
             if(p_fileName == null) return;
             
             // For AboutWindow the path is the template directory + "AboutWindow.uxml". A missing
-            // template leaves w null, and CloneTree then throws.
-            VisualTreeAsset w = AssetDatabase.LoadAssetAtPath<VisualTreeAsset>(m_formatDir + p_fileName + TEMPLATE_EXTENSION);
-            w.CloneTree(rootVisualElement);
+            // template leaves l_visualTree null, and CloneTree then throws.
+            VisualTreeAsset l_visualTree = AssetDatabase.LoadAssetAtPath<VisualTreeAsset>(m_templateDir + p_fileName + TEMPLATE_EXTENSION);
+            l_visualTree.CloneTree(rootVisualElement);
         }
         
         private void LoadStylesheet(string p_fileName)
         {
             if(p_fileName == null) return;
             
-            StyleSheet w = AssetDatabase.LoadAssetAtPath<StyleSheet>(m_styleDir + p_fileName + STYLESHEET_EXTENSION);
+            StyleSheet l_styleSheet = AssetDatabase.LoadAssetAtPath<StyleSheet>(m_styleDir + p_fileName + STYLESHEET_EXTENSION);
             // A missing stylesheet is skipped, and one already attached is not added again, so
             // running this twice does not stack duplicates.
-            if(w == null ||  this.Root.styleSheets.Contains(w))  return;
-            Root.styleSheets.Add(w);
+            if(l_styleSheet == null ||  this.Root.styleSheets.Contains(l_styleSheet))  return;
+            Root.styleSheets.Add(l_styleSheet);
         }
         
         private void LoadVisualTreeAndStylesheet(string p_fileName)
@@ -71,7 +71,7 @@ namespace VeldaRa.GUI
         private const string TEMPLATE_EXTENSION = ".uxml";
         private const string STYLESHEET_EXTENSION = ".uss";
 
-        private readonly string m_formatDir = DalnedexTools.DalnedexTemplate;
-        private readonly string m_styleDir = DalnedexTools.DalnedexSyle;
+        private readonly string m_templateDir = DalnedexTools.DalnedexTemplate;
+        private readonly string m_styleDir = DalnedexTools.DalnedexStyle;
     }
 }

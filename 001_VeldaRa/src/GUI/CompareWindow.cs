@@ -121,7 +121,7 @@ namespace VeldaRa.GUI
         {
             try
             {
-                PointCloudDistance.Report w;
+                PointCloudDistance.Report l_report;
                 // The mode is read from the second field's objectType, which the enum callback and
                 // UpdateFields keep in step with the enum.
                 if (m_scndObject.objectType == typeof(OctopclAbstractTree))
@@ -140,14 +140,14 @@ namespace VeldaRa.GUI
                                                         ?? throw new NullReferenceException("OnCompute(). Mesh is null"),
                                                        m_scndObject.value as OctopclAbstractTree
                                                         ?? throw new NullReferenceException("OnCompute(). point cloud is null"),
-                                                       out w, m_gridSizeField.value, 0.1f);
+                                                       out l_report, m_gridSizeField.value, 0.1f);
                 }
                 else if (m_scndObject.objectType == typeof(GameObject))
                     PointCloudDistance.ComputeDistance(m_pointcloud.value as OctopclAbstractTree
                                                         ?? throw new NullReferenceException("OnCompute(). Mesh is null"),
                                                        m_scndObject.value as GameObject
                                                         ?? throw new NullReferenceException("OnCompute(). point cloud is null"),
-                                                       out w, m_gridSizeField.value, false);
+                                                       out l_report, m_gridSizeField.value, false);
 
                 // Reached only when ComputeDistance returned without throwing; both fields are
                 // then cleared and the window closes.

@@ -108,7 +108,7 @@ namespace VeldaRa.GUI
         {
             // Pairs of display name and extension, in the form OpenFilePanelWithFilters expects;
             // "*" in the first pair shows every file.
-            string[] w = {
+            string[] l_filters = {
                     "all files", "*",
                     "point cloud e57", "e57",
                     "point cloud ptx", "ptx",
@@ -120,7 +120,7 @@ namespace VeldaRa.GUI
 
 
             // An empty directory argument lets the panel open at its default location.
-            return EditorUtility.OpenFilePanelWithFilters("Select File", "", w);
+            return EditorUtility.OpenFilePanelWithFilters("Select File", "", l_filters);
         }
 
         private void Import()

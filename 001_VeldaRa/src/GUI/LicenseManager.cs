@@ -502,9 +502,9 @@ namespace VeldaRa.GUI
         /// </summary>
         private void EnableButton(Button p_button, bool p_enable)
         {
-            var white = new StyleColor(new Color32(53, 168, 224, 255));
-            var grey = new StyleColor(new Color32(192, 195, 196, 255));
-            p_button.style.backgroundColor = p_enable ? white : grey;
+            var enabledColor = new StyleColor(new Color32(53, 168, 224, 255));
+            var disabledColor = new StyleColor(new Color32(192, 195, 196, 255));
+            p_button.style.backgroundColor = p_enable ? enabledColor : disabledColor;
             p_button.SetEnabled(p_enable);
         }
 

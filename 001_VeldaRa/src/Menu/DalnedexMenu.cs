@@ -46,10 +46,10 @@ namespace VeldaRa.Menu
                 generic.EditorUtility.DisplayDialog("[Point Cloud]", "Please select a point cloud to edit.", "ok");
                 return;
             }
-            var histogram = generic.Selection.activeGameObject.GetComponent<PointCloudStreamer>();
+            var l_streamer = generic.Selection.activeGameObject.GetComponent<PointCloudStreamer>();
             // Only a selection carrying a PointCloudStreamer activates the editing tools; any
             // other object gets a dialog instead.
-            if (histogram) PointCloudTools.Activate();
+            if (l_streamer) PointCloudTools.Activate();
             else
                 generic.EditorUtility.DisplayDialog("[Point Cloud]", "The selected object is not a point cloud.", "ok");
         }

@@ -10,7 +10,7 @@ namespace VeldaRa.Core.Tools
         public static string OctopclencExecutable { get; } = Path.GetFullPath(DalnedexExecutableDirectory + "octopclenc.exe");
 
         public static string DalnedexUIPath { get; } = DalnedexPath + "Editor\\Menu\\";
-        public static string DalnedexSyle { get; } = Path.Combine(DalnedexUIPath, "UI\\Styles\\");
+        public static string DalnedexStyle { get; } = Path.Combine(DalnedexUIPath, "UI\\Styles\\");
         public static string DalnedexFormat { get; } = Path.Combine(DalnedexUIPath, "UI\\Formats\\");
         public static string DalnedexTemplate { get; } = Path.Combine(DalnedexUIPath, "UI\\Templates\\");
         public static string DalnedexComponent { get; } = Path.Combine(DalnedexUIPath, "UI\\Components\\");

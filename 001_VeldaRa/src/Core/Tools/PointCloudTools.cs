@@ -120,7 +120,7 @@ namespace VeldaRa.Core.Tools
             UpdateCurrent();
         }
 
-        public static void Desactivate()
+        public static void Deactivate()
         {
             SceneView.duringSceneGui -= OnScene;
             UnityEditor.Tools.current = Tool.Move;
@@ -134,13 +134,13 @@ namespace VeldaRa.Core.Tools
 
         private static void OnSceneSaved(Scene scene)
         {
-            Desactivate();
+            Deactivate();
         }
 
 
         private static void OnSceneClosing(Scene scene, bool removingScene)
         {
-            Desactivate();
+            Deactivate();
         }
 
         private static void OnSelectionChanged()
@@ -152,7 +152,7 @@ namespace VeldaRa.Core.Tools
                     Selection.objects = new UnityEngine.Object[] { s_pointCloud };
                     Selection.activeGameObject = s_pointCloud.gameObject;
                 }
-                Desactivate();
+                Deactivate();
             }
             else
             {
@@ -227,7 +227,7 @@ namespace VeldaRa.Core.Tools
             if (s_pointCloud == null)
             {
                 EditorUtility.DisplayDialog("[Point Cloud Toolbox]", "No point cloud found in the scene.", "ok");
-                Desactivate();
+                Deactivate();
             }
             else
             {
@@ -298,15 +298,15 @@ namespace VeldaRa.Core.Tools
         private static void DrawPlane(Vector3 p_forward, Vector3 p_right, Vector3 p_up, float p_position, float p_width, float p_height)
         {
             var depth = p_forward * p_position;
-            var heightAxe = p_up * p_height;
-            var widthAxe = p_right * p_width;
+            var heightAxis = p_up * p_height;
+            var widthAxis = p_right * p_width;
 
             var center = s_current.Position + depth;
 
-            var topRight = center + heightAxe + widthAxe;
-            var bottomLeft = center - heightAxe - widthAxe;
-            var bottomRight = center - heightAxe + widthAxe;
-            var topLeft = center + heightAxe - widthAxe;
+            var topRight = center + heightAxis + widthAxis;
+            var bottomLeft = center - heightAxis - widthAxis;
+            var bottomRight = center - heightAxis + widthAxis;
+            var topLeft = center + heightAxis - widthAxis;
 
             Debug.DrawLine(topRight, bottomRight, Color.blue);
             Debug.DrawLine(bottomRight, bottomLeft, Color.blue);
@@ -328,13 +328,13 @@ namespace VeldaRa.Core.Tools
             if (EditorGUI.EndChangeCheck()) s_current.Position = position;
         }
 
-        private static void ScaleHandle(Vector3 p_axe, float p_length, Func<float, Vector3> p_changeScale)
+        private static void ScaleHandle(Vector3 p_axis, float p_length, Func<float, Vector3> p_changeScale)
         {
             EditorGUI.BeginChangeCheck();
 
-            var width = p_axe * p_length;
-            var newTopWidth = Handles.Slider(s_current.Position + width, p_axe, s_size, Handles.ConeHandleCap, .5f);
-            var newBottomWidth = Handles.Slider(s_current.Position - width, -p_axe, s_size, Handles.ConeHandleCap, .5f);
+            var width = p_axis * p_length;
+            var newTopWidth = Handles.Slider(s_current.Position + width, p_axis, s_size, Handles.ConeHandleCap, .5f);
+            var newBottomWidth = Handles.Slider(s_current.Position - width, -p_axis, s_size, Handles.ConeHandleCap, .5f);
 
             if (EditorGUI.EndChangeCheck())
             {
@@ -458,7 +458,7 @@ namespace VeldaRa.Core.Tools
             {
                 if (s_hasRemoved) CleanDatabase();
                 s_hasRemoved = false;
-                Desactivate();
+                Deactivate();
                 GUILayout.EndHorizontal();
                 GUILayout.EndArea();
                 Handles.EndGUI();

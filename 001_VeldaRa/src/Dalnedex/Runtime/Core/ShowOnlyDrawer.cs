@@ -15,34 +15,34 @@ namespace Dalnedex.Runtime.Core
     {
         public override void OnGUI(Rect p_position, SerializedProperty p_prop, GUIContent p_label)
         {
-            string w;
+            string l_text;
             switch (p_prop.propertyType)
             {
                 case SerializedPropertyType.Boolean:
-                    w = p_prop.boolValue.ToString();
+                    l_text = p_prop.boolValue.ToString();
                     break;
 
                 case SerializedPropertyType.Integer:
                     // Integers are read through longValue so that 64-bit fields are shown in full.
-                    w = p_prop.longValue.ToString();
+                    l_text = p_prop.longValue.ToString();
                     break;
 
                 case SerializedPropertyType.Float:
                     // With the invariant culture the decimal separator is always a dot, so 0.5
                     // never appears as 0,5 on other locales.
-                    w = p_prop.floatValue.ToString(CultureInfo.InvariantCulture);
+                    l_text = p_prop.floatValue.ToString(CultureInfo.InvariantCulture);
                     break;
 
                 case SerializedPropertyType.String:
-                    w = p_prop.stringValue;
+                    l_text = p_prop.stringValue;
                     break;
 
                 default:
-                    w = "( Not Supported )";
+                    l_text = "( Not Supported )";
                     break;
             }
 
-            EditorGUI.LabelField(p_position, p_label.text, w);
+            EditorGUI.LabelField(p_position, p_label.text, l_text);
         }
     }
 }

@@ -10,7 +10,7 @@ using UnityEngine;
 
 namespace VeldaRa.Core.Tools
 {
-    public static class EditorIconeManager
+    public static class EditorIconManager
     {
         public static void SetIcon(System.Object p_go, string p_tex)
         {

@@ -7,7 +7,7 @@ using System;
 namespace VeldaRa.Core
 {
     [CustomEditor(typeof(OctopclTree))]
-    public class OctoplcTreeEditor : UnityEditor.Editor
+    public class OctopclTreeEditor : UnityEditor.Editor
     {
         SerializedProperty m_filePathProperty;
         SerializedProperty m_pointBudgetProperty;
@@ -16,7 +16,7 @@ namespace VeldaRa.Core
 
         public void OnEnable()
         {
-            VeldaRa.Core.Tools.EditorIconeManager.SetIcon(target, "Packages/com.dalralix.dalnedex/Editor/Menu/Resources/streamer.png");
+            VeldaRa.Core.Tools.EditorIconManager.SetIcon(target, "Packages/com.dalralix.dalnedex/Editor/Menu/Resources/streamer.png");
             m_filePathProperty = serializedObject.FindProperty("m_filePath");
             m_pointBudgetProperty = serializedObject.FindProperty("pointBudget");
             m_pointCountProperty = serializedObject.FindProperty("pointCount");
