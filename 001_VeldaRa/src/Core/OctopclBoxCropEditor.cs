@@ -7,7 +7,6 @@ namespace VeldaRa.Core {
     public class OctopclBoxCropEditor : UnityEditor.Editor {
         public override void OnInspectorGUI() {
             OctopclBoxCrop box = target as OctopclBoxCrop;
-            PointCloudStreamer streamer = box.gameObject.GetComponent<PointCloudStreamer>();
 
             // Draw the default inspector
             DrawDefaultInspector();

@@ -48,7 +48,7 @@ namespace VeldaRa.Core
                     // Triangle count is index count over three, e.g. 36 indices give 12 triangles.
                     // The world position, rotation quaternion (x, y, z, w) and lossy scale place
                     // the mesh.
-                    Cloud2MeshTool.add_mesh(p_manager, (int)l_mesh.vertexCount, l_handleVertices.AddrOfPinnedObject(), l_handleNormals.AddrOfPinnedObject(), l_mesh.triangles.Length / 3, l_handleTriangles.AddrOfPinnedObject(), l_meshPos.x, l_meshPos.y, l_meshPos.z, l_meshRot.x, l_meshRot.y, l_meshRot.z, l_meshRot.w, l_scale.x, l_scale.y, l_scale.z);
+                    Cloud2MeshTool.add_mesh(p_manager, l_mesh.vertexCount, l_handleVertices.AddrOfPinnedObject(), l_handleNormals.AddrOfPinnedObject(), l_mesh.triangles.Length / 3, l_handleTriangles.AddrOfPinnedObject(), l_meshPos.x, l_meshPos.y, l_meshPos.z, l_meshRot.x, l_meshRot.y, l_meshRot.z, l_meshRot.w, l_scale.x, l_scale.y, l_scale.z);
 
                     l_handleVertices.Free();
                     l_handleNormals.Free();
@@ -62,7 +62,7 @@ namespace VeldaRa.Core
                     var l_meshObj = l_meshFilter.gameObject;
                     var l_meshPos = l_meshObj.transform.position;
                     var l_meshRot = l_meshObj.transform.rotation;
-                    Cloud2MeshTool.add_mesh(p_manager, (int)l_mesh.vertexCount, l_handleVertices.AddrOfPinnedObject(), System.IntPtr.Zero, l_mesh.triangles.Length / 3, l_handleTriangles.AddrOfPinnedObject(), l_meshPos.x, l_meshPos.y, l_meshPos.z, l_meshRot.x, l_meshRot.y, l_meshRot.z, l_meshRot.w, l_scale.x, l_scale.y, l_scale.z);
+                    Cloud2MeshTool.add_mesh(p_manager, l_mesh.vertexCount, l_handleVertices.AddrOfPinnedObject(), System.IntPtr.Zero, l_mesh.triangles.Length / 3, l_handleTriangles.AddrOfPinnedObject(), l_meshPos.x, l_meshPos.y, l_meshPos.z, l_meshRot.x, l_meshRot.y, l_meshRot.z, l_meshRot.w, l_scale.x, l_scale.y, l_scale.z);
 
                     l_handleVertices.Free();
                     l_handleTriangles.Free();
@@ -150,8 +150,6 @@ namespace VeldaRa.Core
         {
             var l_pcl = p_pcl.gameObject;
 
-            var l_appearence = l_pcl.GetComponent<PointCloudAppearance>();
-
             // C++ data
             System.IntPtr l_manager = Cloud2MeshTool.create_manager();
             SetMeshes(l_manager, p_meshGo);
@@ -185,7 +183,7 @@ namespace VeldaRa.Core
             // PointCloudFields is checked after the distance pass, so a missing component throws
             // only once the computation has run.
             var l_fields = l_pcl.gameObject.GetComponent<PointCloudFields>();
-            if (!(l_fields != null))
+            if (l_fields == null)
             {
                 Cloud2MeshTool.delete_manager(l_manager);
                 throw new System.NullReferenceException("ComputeDistance(). Make sure PointCloudFields is attached to your point cloud before computing.");
@@ -226,9 +224,6 @@ namespace VeldaRa.Core
             var l_pcl1 = p_pointcloud1.gameObject;
             var l_pcl2 = p_pointcloud2.gameObject;
 
-            var l_appearence1 = l_pcl1.GetComponent<PointCloudAppearance>();
-            var l_appearence2 = l_pcl2.GetComponent<PointCloudAppearance>();
-
             // This timing starts before the manager is created, so it includes setup as well as
             // the distance pass.
             var l_startTime = Time.realtimeSinceStartup;
@@ -258,7 +253,7 @@ namespace VeldaRa.Core
             Debug.Log("Cloud to Mesh Distance computation time: " + (Time.realtimeSinceStartup - l_startTime) + " s");
 
             var l_fields = l_pcl2.GetComponent<PointCloudFields>();
-            if (!(l_fields != null))
+            if (l_fields == null)
             {
                 Cloud2CloudTool.delete_manager(l_manager);
                 throw new System.NullReferenceException("ComputeDistance(). Make sure PointCloudFields is attached to your point cloud before computing.");

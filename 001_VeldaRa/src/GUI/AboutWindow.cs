@@ -67,11 +67,9 @@ namespace VeldaRa.GUI
             // Takes every asset matching "package", keeps those that load as a TextAsset, and maps
             // each to the PackageInfo owning its path. It then takes the first with the given
             // display name; First throws InvalidOperationException when none matches.
-            var w = AssetDatabase.FindAssets("package").Select(AssetDatabase.GUIDToAssetPath)
+            return AssetDatabase.FindAssets("package").Select(AssetDatabase.GUIDToAssetPath)
                     .Where(x => AssetDatabase.LoadAssetAtPath<TextAsset>(x) != null)
-                    .Select(UnityEditor.PackageManager.PackageInfo.FindForAssetPath).First(p_pkg => p_pkg?.displayName == p_displayName);
-
-            return w.version;
+                    .Select(UnityEditor.PackageManager.PackageInfo.FindForAssetPath).First(p_pkg => p_pkg?.displayName == p_displayName).version;
         }
     }
 }

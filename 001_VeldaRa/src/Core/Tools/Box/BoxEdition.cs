@@ -98,7 +98,6 @@ namespace VeldaRa.Core.Tools.Box
             {
                 // Each setter pushes the new pose to both selections immediately.
                 m_position = value;
-                var currentGroup = Undo.GetCurrentGroup();
                 UpdateBox();
             }
         }
@@ -109,7 +108,6 @@ namespace VeldaRa.Core.Tools.Box
             set
             {
                 m_rotation = value;
-                var currentGroup = Undo.GetCurrentGroup();
                 UpdateBox();
             }
         }
@@ -120,7 +118,6 @@ namespace VeldaRa.Core.Tools.Box
             set
             {
                 m_scale = value;
-                var currentGroup = Undo.GetCurrentGroup();
                 UpdateBox();
             }
         }
@@ -201,13 +198,11 @@ namespace VeldaRa.Core.Tools.Box
             if (!string.IsNullOrEmpty(p_path))
             {
                 m_boxCrop.BoxSelection.ExportPath = p_path;
-                GameObject cropPointCloud;
                 try
                 {
                     // The export name is the file name without its extension and leading dots, so
                     // a path ending in .scan.db gives scan.
-                    cropPointCloud =
-                        m_boxCrop.Export(Path.GetFileNameWithoutExtension(p_path).TrimStart('.')); // Create PCL
+                    m_boxCrop.Export(Path.GetFileNameWithoutExtension(p_path).TrimStart('.')); // Create PCL
                 }
                 catch (Exception e)
                 {

@@ -7,7 +7,6 @@
  */
 using JetBrains.Annotations;
 using Dalnedex.Runtime.Core;
-using tigs = Dalnedex.Runtime.Core.TransformUtils;
 
 using UnityEngine;
 
@@ -74,9 +73,9 @@ namespace VeldaRa.Core.Tools.Box
             // inverse transform.
             var matrix = pointCloudGameObject.transform.worldToLocalMatrix * this.m_boxSelection.Box.PosWorld;
 
-            var translation = tigs.translation(matrix);
-            var rotation = tigs.rotation(matrix);
-            var scale = tigs.scale(matrix);
+            var translation = TransformUtils.translation(matrix);
+            var rotation = TransformUtils.rotation(matrix);
+            var scale = TransformUtils.scale(matrix);
 
             var selection = Dalnedex.Runtime.Core.BoxSelection.create_box();
             // The native box gets scaled corners plus a translation and rotation, with no scale of
