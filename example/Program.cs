@@ -65,8 +65,8 @@ namespace Dalnedex.Example
             Directory.CreateDirectory(Path.Combine(p_project, "ProjectSettings"));
             Directory.CreateDirectory(Path.Combine(l_package, "Runtime", "bin", "Plugins", "x86_64"));
             Link(Path.Combine(l_checkout, "package", "package.json"), Path.Combine(l_package, "package.json"));
-            Link(Path.Combine(l_checkout, "001_VeldaRa", "src"), Path.Combine(l_package, "Editor"));
-            foreach (string l_entry in Directory.GetFileSystemEntries(Path.Combine(l_checkout, "002_DalnedexRuntime", "src")))
+            Link(Path.Combine(l_checkout, "VeldaRa", "src"), Path.Combine(l_package, "Editor"));
+            foreach (string l_entry in Directory.GetFileSystemEntries(Path.Combine(l_checkout, "Dalnedex.Runtime", "src")))
                 Link(l_entry, Path.Combine(l_package, "Runtime", Path.GetFileName(l_entry)));
             Link(Path.Combine(l_checkout, "build", "native", "octopclenc.exe"),
                 Path.Combine(l_package, "Runtime", "bin", "Plugins", "x86_64", "octopclenc.exe"));
