@@ -260,8 +260,8 @@ namespace Dalnedex.Runtime.Core
                 }
                 Octree.node_free_pc(Manager, keys[k]);
             }
-            PointCloudFields app = GetComponent<PointCloudFields>();
-            app.Field = Field.None;
+            PointCloudFields pcFields = GetComponent<PointCloudFields>();
+            pcFields.Field = Field.None;
             pc_gos = gos.ToArray();
 
             this.buildFastAccess();

@@ -371,10 +371,10 @@ namespace Dalnedex.Runtime.Core
       // alpha is forced to 255. Example: r = 51 evaluates the gradient at 0.2.
       if (pcFields.Field == Field.Distance || pcFields.Field == Field.Scalar)
       {
-        Gradient l_gradientColorKeys = GetComponent<PointCloudFields>().ColorGradient;
+        Gradient l_gradient = GetComponent<PointCloudFields>().ColorGradient;
         Color32[] color_gradient = colors.Select(p_color =>
         {
-          Color pc_col = l_gradientColorKeys.Evaluate(p_color.r / 255.0f);
+          Color pc_col = l_gradient.Evaluate(p_color.r / 255.0f);
           return new Color32((byte)(pc_col.r * 255), (byte)(pc_col.g * 255), (byte)(pc_col.b * 255), 255);
         }).ToArray();
         mesh.colors32 = color_gradient;
